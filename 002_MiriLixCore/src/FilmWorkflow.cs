@@ -1,0 +1,27 @@
+namespace MiriLix.Core;
+
+/// <summary>Request for a local film workflow run; the route picks how media are produced.</summary>
+public sealed record FilmRequest(
+    string ProjectId,
+    string EpisodeId,
+    string Script,
+    int TargetDurationMs,
+    IReadOnlyList<PlanMaterial> Materials,
+    string OutputPath,
+    RenderOptions Render,
+    string Route = "ai_full",
+    bool FreshEpisode = true,
+    bool ReviewStoryboard = false);
+
+/// <summary>Summary of one pipeline run.</summary>
+public sealed record PipelineRun(string Id, string ProjectId, string EpisodeId, string State, string Stage, string Detail);
+
+/// <summary>State and result of one pipeline stage for one target.</summary>
+public sealed record PipelineStep(string RunId, string Stage, string TargetId, string State, string TaskId, string AssetId, string Detail, string? RequestJson = null,
+    string? ErrorCode = null, string? ErrorAction = null);
+
+/// <summary>
+/// Names a batch of cloud generation items sharing one provider, operation, model and stage; Items
+/// holds those items in the given order, and an empty list is not rejected by the record itself.
+/// </summary>
+public sealed record CloudBatch(string Provider, string Operation, string Model, string Stage, IReadOnlyList<string> Items);
