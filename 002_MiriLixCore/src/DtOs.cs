@@ -18,3 +18,9 @@ public record Shot(string Id, string EpisodeId, string RevisionId, int Number, s
 public record Asset(string Id, string ProjectId, string Kind, string Path, string Sha256, long Bytes, bool Approved,
     string Origin = "imported", string? TaskId = null);
 public record Selection(string ShotId, string RevisionId, string Stage, string AssetId);
+/// <summary>
+/// One dispatch of a generation task to an engine. The fencing token is the GPU lease it was begun
+/// under; ReceiptJson and ExternalId stay null until the engine accepts the request.
+/// </summary>
+public record TaskAttempt(string Id, string TaskId, int Number, long FencingToken, string EngineId, string State,
+    string RequestJson, string? ReceiptJson, string? ExternalId);

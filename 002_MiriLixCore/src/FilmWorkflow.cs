@@ -25,3 +25,9 @@ public sealed record PipelineStep(string RunId, string Stage, string TargetId, s
 /// holds those items in the given order, and an empty list is not rejected by the record itself.
 /// </summary>
 public sealed record CloudBatch(string Provider, string Operation, string Model, string Stage, IReadOnlyList<string> Items);
+
+/// <summary>
+/// Render choices for one film: opening title and end title (blank means no card), subtitles burned
+/// into the picture, and the font file those texts use (null for the system's default font).
+/// </summary>
+public sealed record RenderOptions(string Title, string EndTitle, bool BurnSubtitles, string? FontPath);

@@ -25,3 +25,15 @@ public sealed record ErrorGuidance(
         _ => ""
     };
 }
+
+/// <summary>The studio page an error's next step leads to; None shows no link.</summary>
+public enum ErrorDestination
+{
+    None,
+    Setup,
+    AiSettings,
+    Tasks,
+    Assets,
+    Shots,
+    Backup
+}

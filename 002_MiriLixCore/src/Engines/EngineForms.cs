@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 namespace MiriLix.Core.Engines;
+/// <summary>An engine's input form: a schema per parameter, and each input role's media kind.</summary>
+public sealed record EngineForm(JsonObject Parameters, IReadOnlyDictionary<string,string> Inputs);
 internal static class EngineForms {
     /// <summary>
     /// Builds the settings form for an engine: a property schema per parameter plus a map from

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using MiriLix.Core.Bootstrap;
 using MiriLix.Core.Cloud;
-using MiriLix.Core.Windows;
 
 public sealed class GenerationService
 {

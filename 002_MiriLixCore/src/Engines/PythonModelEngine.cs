@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json.Nodes;
-using MiriLix.Core.Models;
 
 namespace MiriLix.Core.Engines;
 

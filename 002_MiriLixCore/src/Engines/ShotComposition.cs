@@ -1,4 +1,3 @@
-using MiriLix.Core.Models;
 
 namespace MiriLix.Core.Engines;
 
