@@ -556,8 +556,7 @@ public sealed class FilmPipeline(StudioStore store, GenerationService generation
         // local files.
         if (step.TaskId is not null && CloudProfiles.IsCloud(request.ProfileId)) return generation.CloudExistingResult(step.TaskId, request);
         var assets = step.TaskId is null ? [] : store.AssetsForTask(request.ProjectId, step.TaskId);
-        var resultPath = step.TaskId is null ? null : Path.Combine(store.DataDirectory, "cloud-attempts", step.TaskId, "result.json");
-        if (resultPath is not null && !File.Exists(resultPath)) resultPath = null;
+        var resultPath = step.TaskId is null ? null : store.PlanResultPath(step.TaskId, request.ProfileId);
         // Falls back to the step's recorded asset when the task produced no assets in this
         // project, for example an uploaded or existing selection.
         return new GenerationResult(step.TaskId ?? "", step.AssetId is not null && assets.Count == 0 ? [step.AssetId] : assets, resultPath);

@@ -17,7 +17,7 @@ public sealed record FilmRequest(
 public sealed record PipelineRun(string Id, string ProjectId, string EpisodeId, string State, string Stage, string Detail);
 
 /// <summary>State and result of one pipeline stage for one target.</summary>
-public sealed record PipelineStep(string RunId, string Stage, string TargetId, string State, string TaskId, string AssetId, string Detail, string? RequestJson = null,
+public sealed record PipelineStep(string RunId, string Stage, string TargetId, string State, string? TaskId = null, string? AssetId = null, string Detail = "", string? RequestJson = null,
     string? ErrorCode = null, string? ErrorAction = null);
 
 /// <summary>

@@ -33,7 +33,7 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         string snapshot=JsonSerializer.Serialize(new{inputs,options,dimensions});
         string task=_store.CreateTask(project.Id,"render.ffmpeg",snapshot,Ids.New()); string work=Path.Combine(_store.DataDirectory,"renders",task); Directory.CreateDirectory(work); File.WriteAllText(Path.Combine(work,"plan.json"),snapshot);
         _store.Write(db=>StudioStore.Exec(db,"INSERT INTO render_plans VALUES($0,$1,$2)",task,episodeId,snapshot));
-        if(options.Title.Length>0||options.EndTitle.Length>0||options.BurnSubtitles){
+        if(!string.IsNullOrWhiteSpace(options.Title)||!string.IsNullOrWhiteSpace(options.EndTitle)||options.BurnSubtitles){
           string font=options.FontPath??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts),"msjh.ttc");
           if(!Path.IsPathFullyQualified(font)||!File.Exists(font)||!new[]{".ttf",".ttc",".otf"}.Contains(Path.GetExtension(font).ToLowerInvariant()))throw new StudioException("FONT_UNAVAILABLE","請提供支援中文的本機字型檔。");
           // The font is copied twice: into fonts/ for the subtitles filter's fontsdir and beside
@@ -56,7 +56,7 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         // inside the filter string. Each call overwrites title.txt, which is fine because the
         // encoder has exited before the next call.
         async Task AddTitleAsync(string title){cancellationToken.ThrowIfCancellationRequested();if(title.Length>200)throw new StudioException("INPUT_INVALID","片頭尾文字最多 200 字。");string segment=NextSegment();File.WriteAllText(Path.Combine(work,"title.txt"),title);string font=Path.GetFileName(Directory.GetFiles(work,"title-font.*").Single());var ta=BaseArgs();ta.AddRange(["-f","lavfi","-i",$"color=c=0x101820:s={dimensions.Replace(':','x')}:r=30","-f","lavfi","-i","anullsrc=r=48000:cl=stereo","-t",FilmPackaging.TitleDurationSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture),"-vf",$"drawtext=fontfile={font}:textfile=title.txt:expansion=none:fontcolor=white:fontsize=40:x=(w-text_w)/2:y=(h-text_h)/2"]);ta.AddRange(EncodingArgs());ta.Add(segment);await Run(task,ta,work,cancellationToken);segments.Add(segment);}
-        if(options.Title.Length>0)await AddTitleAsync(options.Title);
+        if(!string.IsNullOrWhiteSpace(options.Title))await AddTitleAsync(options.Title);
         foreach(var input in inputs){
           cancellationToken.ThrowIfCancellationRequested(); if(_store.IsCancellationRequested(task))throw new OperationCanceledException();
           var seg=NextSegment();
@@ -73,7 +73,7 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
           args.AddRange(EncodingArgs()); args.Add(seg);
           await Run(task,args,work,cancellationToken); segments.Add(seg);
         }
-        if(options.EndTitle.Length>0)await AddTitleAsync(options.EndTitle);
+        if(!string.IsNullOrWhiteSpace(options.EndTitle))await AddTitleAsync(options.EndTitle);
         // Entries are rebuilt from the index, which matches the names NextSegment produced because
         // each name was taken from segments.Count just before the add.
         File.WriteAllLines(Path.Combine(work,"concat.txt"),segments.Select((_,i)=>$"file 'segment-{i:0000}.mp4'"));

@@ -217,7 +217,9 @@ public sealed partial class StudioStore{
  /// attempt's storyboard.json. Either file is capped at 4 MiB.
  /// </summary>
  public Episode RestorePreparationResult(string taskId)
- {var task=GetTask(taskId);if(task.State!="succeeded"||task.Operation!="script.plan")throw new StudioException("TASK_STATE_CONFLICT","請先接續並完成自動準備任務。");var request=JsonSerializer.Deserialize<GenerationRequest>(GetTaskInput(taskId));var attemptId=Read(db=>Scalar<string>(db,"SELECT id FROM task_attempts WHERE task_id=$0 ORDER BY attempt_no DESC LIMIT 1",taskId));var path=CloudProfiles.IsCloud(request!.ProfileId)?Path.Combine(DataDirectory,"cloud-attempts",task.Id,"result.json"):Path.Combine(DataDirectory,"attempts",attemptId??"missing","storyboard.json");if(!File.Exists(path)||new FileInfo(path).Length>4L*1024*1024)throw new StudioException("OUTPUT_MISSING","找不到完整的自動準備結果。");return ApplyPreparation(taskId,File.ReadAllText(path));}
+ {var task=GetTask(taskId);if(task.State!="succeeded"||task.Operation!="script.plan")throw new StudioException("TASK_STATE_CONFLICT","請先接續並完成自動準備任務。");var request=JsonSerializer.Deserialize<GenerationRequest>(GetTaskInput(taskId));var path=PlanResultPath(task.Id,request!.ProfileId);if(path==null||new FileInfo(path).Length>4L*1024*1024)throw new StudioException("OUTPUT_MISSING","找不到完整的自動準備結果。");return ApplyPreparation(taskId,File.ReadAllText(path));}
+ /// <summary>The plan file a task wrote, or null when it wrote none (see RestorePreparationResult).</summary>
+ internal string? PlanResultPath(string taskId,string profileId){var attemptId=Read(db=>Scalar<string>(db,"SELECT id FROM task_attempts WHERE task_id=$0 ORDER BY attempt_no DESC LIMIT 1",taskId));var path=CloudProfiles.IsCloud(profileId)?Path.Combine(DataDirectory,"cloud-attempts",taskId,"result.json"):Path.Combine(DataDirectory,"attempts",attemptId??"missing","storyboard.json");return File.Exists(path)?path:null;}
  public string GetVoiceDirection(string shotId)=>Read(db=>Scalar<string>(db,"SELECT voice_direction FROM shot_preparation_notes WHERE shot_id=$0",shotId))??"";
  /// <summary>
  /// Upsert keeps one note per shot.
@@ -278,7 +280,7 @@ public sealed partial class StudioStore{
  public IReadOnlyList<PipelineRun> ListPipelineRuns(string projectId)=>Read(db=>Rows(db,RunQuery+" WHERE project_id=$0 ORDER BY rowid DESC",MapRun,projectId));
  public PipelineRun? ActivePipelineRun(string projectId)=>Read(db=>Rows(db,RunQuery+" WHERE project_id=$0 AND state IN ('running','paused','blocked') ORDER BY rowid DESC",MapRun,projectId).FirstOrDefault());
  public FilmRequest GetPipelineRequest(string runId)=>Read(db=>JsonSerializer.Deserialize<FilmRequest>(Scalar<string>(db,"SELECT request_json FROM pipeline_runs WHERE id=$0",runId)??throw new StudioException("PIPELINE_NOT_FOUND","找不到這次出片流程。"))??throw new StudioException("RECOVERY_INVALID","出片流程的輸入快照無效。"));
- public PipelineRun SetPipelineState(string runId,string state,string stage,string detail)=>Write(db=>{if(Exec(db,"UPDATE pipeline_runs SET state=$0,stage=$1,detail=$2,updated_at=$3 WHERE id=$4",state,stage,detail,Now(),runId)!=1)throw new StudioException("PIPELINE_NOT_FOUND","找不到這次出片流程。");return Rows(db,RunQuery+" WHERE id=$0",MapRun,runId).Single();});
+ public PipelineRun SetPipelineState(string runId,string state,string stage,string detail="")=>Write(db=>{if(Exec(db,"UPDATE pipeline_runs SET state=$0,stage=$1,detail=$2,updated_at=$3 WHERE id=$4",state,stage,detail,Now(),runId)!=1)throw new StudioException("PIPELINE_NOT_FOUND","找不到這次出片流程。");return Rows(db,RunQuery+" WHERE id=$0",MapRun,runId).Single();});
  internal void SetPipelineEpisode(string runId,string episodeId,FilmRequest request)=>Write(db=>Exec(db,"UPDATE pipeline_runs SET episode_id=$0,request_json=$1,updated_at=$2 WHERE id=$3",episodeId,JsonSerializer.Serialize(request),Now(),runId));
  public PipelineStep? GetPipelineStep(string runId,string stage,string targetId)=>ListPipelineSteps(runId).FirstOrDefault(s=>s.Stage==stage&&s.TargetId==targetId);
  /// <summary>
@@ -347,6 +349,17 @@ public sealed partial class StudioStore{
   var metadata=InspectSafetensors(full);var id=Ids.New();var relative="loras/"+id+".safetensors";var managed=Path.Combine(DataDirectory,relative);Directory.CreateDirectory(Path.GetDirectoryName(managed)!);File.Copy(full,managed,false);
   // The header is inspected again on the managed copy. A failed insert removes the copy.
   try{metadata=InspectSafetensors(managed);var hash=HashFile(managed);var bytes=new FileInfo(managed).Length;Write(db=>Exec(db,"INSERT INTO lora_adapters VALUES($0,$1,$2,$3,$4,$5,$6,$7,$8,$9)",id,projectId,name,relative,hash,bytes,licenseLabel,baseFamily,operation,metadata));return new LoraAdapter(id,projectId,name,managed,hash,bytes,licenseLabel,baseFamily,operation,"unavailable","已保存檔案與授權資訊；尚無驗證相容的引擎 profile，未套用模型。");}catch{File.Delete(managed);throw;}}
+ /// <summary>
+ /// A safetensors file is an 8-byte little-endian header length, a JSON header naming each tensor's
+ /// dtype, shape and data offsets, then the data. The header must be an object whose offsets stay
+ /// inside the data; the optional "__metadata__" object is returned as JSON ("{}" when absent).
+ /// </summary>
+ internal static string InspectSafetensors(string path)
+ {static StudioException Invalid()=>new("LORA_FORMAT_INVALID","檔案不是結構完整的 safetensors。");using var stream=File.OpenRead(path);var prefix=new byte[8];if(stream.Read(prefix,0,8)!=8)throw Invalid();var length=BitConverter.ToUInt64(prefix);if(length<2||length>100L*1024*1024||(long)length>stream.Length-8)throw Invalid();var header=new byte[length];stream.ReadExactly(header);var data=stream.Length-8-(long)length;
+  JsonObject root;try{root=JsonNode.Parse(header)as JsonObject??throw Invalid();}catch(JsonException){throw Invalid();}
+  string metadata="{}";foreach(var (name,value) in root){if(name=="__metadata__"){if(value is not JsonObject meta||meta.Any(m=>m.Value is not JsonValue v||v.GetValueKind()!=JsonValueKind.String))throw Invalid();metadata=meta.ToJsonString();continue;}
+   if(value is not JsonObject tensor||tensor["dtype"]is not JsonValue||tensor["shape"]is not JsonArray||tensor["data_offsets"]is not JsonArray{Count:2}offsets)throw Invalid();long begin,end;try{begin=offsets[0]!.GetValue<long>();end=offsets[1]!.GetValue<long>();}catch(Exception e)when(e is InvalidOperationException or FormatException or NullReferenceException){throw Invalid();}if(begin<0||end<begin||end>data)throw Invalid();}
+  return metadata;}
  public IReadOnlyList<LoraAdapter> ListLoras(string projectId)=>Read(db=>Rows(db,"SELECT id,project_id,name,relative_path,sha256,bytes,license_label,base_family,operation FROM lora_adapters WHERE project_id=$0 ORDER BY rowid DESC",r=>new LoraAdapter(r.GetString(0),r.GetString(1),r.GetString(2),ManagedAssetPath(r.GetString(3)),r.GetString(4),r.GetInt64(5),r.GetString(6),r.GetString(7),r.GetString(8),"unavailable","尚無驗證相容的引擎 profile；不可套用。"),projectId));
  public string? MediaProbePath{get;set;}
  public MediaInfo ProbeMedia(string path)

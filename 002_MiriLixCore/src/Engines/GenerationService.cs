@@ -276,8 +276,7 @@ public sealed class GenerationService
         // running again.
         if (current.State == "succeeded")
         {
-            var outcome = Path.Combine(store.DataDirectory, "cloud-attempts", task, "result.json");
-            return new GenerationResult(task, store.AssetsForTask(request.ProjectId, task), File.Exists(outcome) ? outcome : null);
+            return new GenerationResult(task, store.AssetsForTask(request.ProjectId, task), store.PlanResultPath(task, request.ProfileId));
         }
         // These states mean an engine process may still be alive. Resubmitting could produce a
         // second run, so the task must be reconciled first.

@@ -42,7 +42,7 @@ public static class ShotComposition
                capabilities.FirstOrDefault(c => c.Available && c.Operation == "image.compose");
     }
 
-    public static IReadOnlyList<(string Role, EngineInput Input, string Context)> References(StudioStore store, Shot shot, string projectId)
+    public static IReadOnlyList<(string Role, EngineInput Input, string Line)> References(StudioStore store, Shot shot, string projectId)
     {
         var bound = Bound(store, shot);
         // A shot never renders a character or set without approved references.
@@ -53,7 +53,7 @@ public static class ShotComposition
         // Assets are indexed by id for this project only, so an asset id from another project
         // fails the lookup below.
         var assets = store.ListAssets(projectId).ToDictionary(a => a.Id);
-        var result = new List<(string Role, EngineInput Input, string Context)>();
+        var result = new List<(string Role, EngineInput Input, string Line)>();
         foreach (var set in bound)
         foreach (var assetId in set.AssetIds)
         {

@@ -87,7 +87,7 @@ public static class ShotImageBatch
                 var request = item.Request!;
                 // Cloud requests go through AcceptCloud before each send; local profiles are sent
                 // unchanged.
-                if (Cloud.CloudProfiles.IsCloud(request.ProfileId)) request = generation.AcceptCloud(request);
+                if (Cloud.CloudProfiles.IsCloud(request.ProfileId)) request = generation.AcceptCloud(generation.PrepareCloud(request));
                 var single = new Progress<EngineProgress>(p =>
                     progress?.Report($"鏡 {item.Shot.Number}：{p.Message}"));
                 var result = await generation.GenerateAsync(request, single, token);
