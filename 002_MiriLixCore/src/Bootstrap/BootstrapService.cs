@@ -20,6 +20,12 @@ public sealed partial class BootstrapService{
  /// </summary>
  string ActiveCatalogDirectory=>preferPersistedCatalog&&Directory.Exists(Path.Combine(root,"catalog-active"))?Path.Combine(root,"catalog-active"):preferPersistedCatalog&&Directory.Exists(Path.Combine(root,"catalog-previous"))?Path.Combine(root,"catalog-previous"):catalogDirectory;
  internal BootstrapService(string dataRoot,string? catalogDirectory,IReadOnlyDictionary<string,string> keys,ISet<string> hosts,HttpClient client){trustedKeys=keys;downloadHosts=hosts;http=client;preferPersistedCatalog=catalogDirectory is null;root=Path.GetFullPath(Path.Combine(dataRoot,"bootstrap"));this.catalogDirectory=catalogDirectory??Path.Combine(AppContext.BaseDirectory,"materials");Directory.CreateDirectory(root);}
+ /// <summary>
+ /// The app's constructor trusts only the embedded catalog key and download hosts. Its client does
+ /// not follow redirects itself, because GetDownloadResponseAsync checks every hop.
+ /// </summary>
+ public BootstrapService(string dataRoot,string? catalogDirectory):this(dataRoot,catalogDirectory,TrustedKeys,DownloadHosts,DefaultHttp){}
+ static readonly HttpClient DefaultHttp=new(new SocketsHttpHandler{AllowAutoRedirect=false});
  public async Task<BootstrapReport> ScanAsync(CancellationToken cancellationToken=default){
   var environment=await EnvironmentScanner.ScanAsync(root,cancellationToken);var checks=environment.Checks.ToList();checks.Add(new EnvironmentCheck("應用程式執行環境","ready","安裝檔自帶 .NET Desktop Runtime，無需開發工具。"));PackageCatalog catalog;IReadOnlyList<VerifiedEngineProfile> profiles;EngineCapability[] capabilities;bool enginesReady;
   // A missing, unsigned or malformed catalog is reported as a status. Scanning still returns so
@@ -123,6 +129,17 @@ public sealed partial class BootstrapService{
   var font=catalog.Packages.SingleOrDefault(p=>p.Id=="noto-sans-tc");var license=catalog.Packages.SingleOrDefault(p=>p.Id=="noto-sans-tc-license");
   if(font is null||license is null||!await VerifyDirectoryAsync(font,PackagePath(font),ct)||!await VerifyDirectoryAsync(license,PackagePath(license),ct))return null;
   var entry=font.Files.SingleOrDefault(f=>f.Path=="NotoSansTC.ttf");return entry is null?null:SafeChild(PackagePath(font),entry.Path);
+ }
+ /// <summary>
+ /// The tool comes from the "ffmpeg" package, matched by file name (with ".exe" on Windows) in the
+ /// package's file list. The whole package must verify, and "-version" must exit with 0, before the
+ /// path is returned.
+ /// </summary>
+ public async Task<string?> GetVerifiedExecutableAsync(string name,CancellationToken ct=default){
+  PackageCatalog? catalog;try{catalog=await LoadCatalogAsync(ct);}catch(Exception ex) when(ex is IOException or JsonException or CryptographicException or InvalidDataException){return null;}
+  var package=catalog.Packages.SingleOrDefault(p=>p.Id=="ffmpeg");if(package is null||!await VerifyDirectoryAsync(package,PackagePath(package),ct))return null;
+  string file=OperatingSystem.IsWindows()?name+".exe":name;var entries=package.Files.Where(f=>string.Equals(Path.GetFileName(f.Path),file,StringComparison.OrdinalIgnoreCase)).ToArray();if(entries.Length!=1)return null;
+  string path=SafeChild(PackagePath(package),entries[0].Path);var version=await EnvironmentScanner.RunAsync(path,["-version"],ct);return version is {ExitCode:0}?path:null;
  }
  public async Task<IReadOnlyList<BootstrapPackage>> InspectOfflineAsync(string bundlePath,CancellationToken ct=default){using var zip=ZipFile.OpenRead(bundlePath);var bytes=await ReadSmallEntry(zip,"manifest.json",4194304,ct);var sig=await ReadSmallEntry(zip,"manifest.sig",1024,ct);return ValidateCatalog(bytes,sig).Packages;}
  public async Task InstallOfflineAsync(string bundlePath,InstallConsent consent,IProgress<InstallProgress>? progress=null,CancellationToken ct=default){
