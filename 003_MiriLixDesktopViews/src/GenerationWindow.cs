@@ -40,6 +40,48 @@ internal sealed class GenerationWindow : Window {
     public IReadOnlyList<string> CreatedAssetIds { get; private set; } = [];
     public bool AppliedSelection { get; private set; }
 
+    /// <summary>
+    /// One window for planning, preparation and per-shot generation: the offered profiles on top,
+    /// the selected profile's fields, then status, preview and the buttons. Only available
+    /// capabilities are listed; choosing one reloads the form.
+    /// </summary>
+    public GenerationWindow(MainWindow host, GenerationService service, Project project, Episode episode, Shot? shot, string script, IReadOnlyList<EngineCapability> capabilities, bool preparation) {
+        this.host = host; this.service = service; this.project = project; this.episode = episode; this.shot = shot; this.script = script; this.preparation = preparation;
+        Owner = host;
+        Title = preparation ? "自動準備角色、場景與分鏡" : shot is null ? "AI 規劃分鏡" : $"AI 生成：鏡 {shot.Number}";
+        Width = 760; Height = 760; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = (System.Windows.Media.Brush)FindResource("Canvas");
+        profiles.ItemsSource = capabilities.Where(c => c.Available).ToArray();
+        profiles.DisplayMemberPath = nameof(EngineCapability.Name);
+        profiles.SelectedIndex = 0;
+        generate.Content = "開始生成"; generate.Style = (Style)FindResource("Primary");
+        accept.Content = "核可並選用到本鏡頭"; accept.Style = (Style)FindResource("Primary"); accept.Visibility = Visibility.Collapsed;
+        cancel.Content = "關閉";
+        status.TextWrapping = TextWrapping.Wrap; status.Margin = new(0, 10, 0, 0);
+        preview.Children.Add(previewImage); preview.Children.Add(previewMedia);
+        var dock = new DockPanel { Margin = new(24) }; Content = dock;
+        var top = new StackPanel { Margin = new(0, 0, 0, 12) };
+        top.Children.Add(new TextBlock { Text = "生成方案", FontWeight = FontWeights.SemiBold });
+        top.Children.Add(profiles);
+        DockPanel.SetDock(top, Dock.Top); dock.Children.Add(top);
+        var actions = new WrapPanel { Margin = new(0, 12, 0, 0) };
+        actions.Children.Add(generate); actions.Children.Add(accept); actions.Children.Add(cancel);
+        DockPanel.SetDock(actions, Dock.Bottom); dock.Children.Add(actions);
+        var result = new StackPanel();
+        result.Children.Add(status); result.Children.Add(waiting); result.Children.Add(preview);
+        DockPanel.SetDock(result, Dock.Bottom); dock.Children.Add(result);
+        dock.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = fields });
+        profiles.SelectionChanged += async (_, _) => await LoadFormAsync();
+        generate.Click += async (_, _) => await GenerateAsync();
+        accept.Click += async (_, _) => await AcceptCreatedAsync();
+        // While a generation runs the button stops the wait; otherwise it closes the window.
+        cancel.Click += (_, _) => { if (running) cancellation?.Cancel(); else Close(); };
+        // Closing mid-run stops the wait too, and the preview lets go of its file.
+        Closing += (_, _) => { if (running) cancellation?.Cancel(); };
+        Closed += (_, _) => HidePreview();
+        Loaded += async (_, _) => await LoadFormAsync();
+    }
+
     private async Task LoadFormAsync() {
         // Each call bumps the version; a form load that finishes after a newer one started sees a
         // mismatch and drops its result, so switching profiles quickly never mixes two forms.

@@ -178,13 +178,13 @@ public partial class ResultView : UserControl
     {
         // Playback is stopped and the file released before leaving this view for another one.
         StopMedia();
-        host.OpenCreate(reset: true);
+        host.OpenCreate(newFilm: true);
     }
 
     private void BackToRun(object sender, RoutedEventArgs e)
     {
         StopMedia();
-        host.OpenRun(model.RunId, replace: false);
+        host.OpenRun(model.RunId, start: false);
     }
 
     private void OpenExpert(object sender, RoutedEventArgs e)

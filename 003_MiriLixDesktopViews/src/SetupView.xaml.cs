@@ -1,12 +1,13 @@
 global using System;
 global using System.Collections.Generic;
 global using System.Linq;
+global using System.IO;
 global using System.Threading;
 global using System.Threading.Tasks;
 global using System.Windows;
 global using System.Windows.Controls;
 global using MiriLix.Core.Bootstrap;
-global using MiriLix.Core.AI;
+global using MiriLix.Core.Cloud;
 global using MiriLix.Core.Engines;
 global using MiriLix.Desktop.ViewModels;
 global using MiriLix.Desktop.Services;

@@ -9,6 +9,7 @@ using MiriLix.Core.Engines;
 using MiriLix.Core.Cloud;
 using MiriLix.Core.Diagnostics;
 using WpfMessageBox = System.Windows.MessageBox;
+using RenderOptions = MiriLix.Core.RenderOptions;
 
 namespace MiriLix.Desktop.Views;
 
@@ -212,9 +213,9 @@ public partial class StudioView : UserControl {
         var scene = (ShotScene.SelectedItem as ReferenceChoice)?.Id;
         var chars = ShotCharacters.SelectedItems.Cast<ReferenceChoice>().Select(r => r.Id).ToArray();
         var voice = (ShotVoice.SelectedItem as VoiceProfile)?.Id;
-        // saveVoiceBinding is always true here, so saving writes the voice choice even when it is
-        // null.
-        return new ShotInput(visual, dialogue, duration, route, scene, chars, voice, saveVoiceBinding: true);
+        // ReplaceReferences is always true here, so saving writes the scene, character and voice
+        // choices even when they are null.
+        return new ShotInput(visual, dialogue, duration, route, scene, chars, voice, ReplaceReferences: true);
     }
     /// <summary>
     /// The dirty check runs inside RunAsync so a missing episode is reported as an error first.
@@ -477,15 +478,15 @@ public partial class StudioView : UserControl {
 
     public void RevealDetailedSteps(ErrorDestination destination) {
         switch (destination) {
-            case ErrorDestination.AssetLibrary:
+            case ErrorDestination.Assets:
                 DetailedSteps.IsChecked = true;
                 Tabs.SelectedItem = AssetTab;
                 break;
-            case ErrorDestination.Storyboard:
+            case ErrorDestination.Shots:
                 DetailedSteps.IsChecked = true;
                 Tabs.SelectedItem = ShotTab;
                 break;
-            case ErrorDestination.Output:
+            case ErrorDestination.Tasks:
                 Tabs.SelectedItem = OutputTab;
                 RefreshTaskList();
                 break;

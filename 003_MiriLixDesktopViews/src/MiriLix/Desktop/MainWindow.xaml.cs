@@ -144,9 +144,9 @@ public partial class MainWindow : Window
         switch (destination)
         {
             case ErrorDestination.Setup: OpenSetup(); break;
-            case ErrorDestination.AiService: OpenSetup(); setup.ConfigureAiFromCatalog(); break;
-            case ErrorDestination.Data: ShowData(this, new()); break;
-            case ErrorDestination.Shots or ErrorDestination.Pronunciation or ErrorDestination.Music:
+            case ErrorDestination.AiSettings: OpenSetup(); setup.ConfigureAiFromCatalog(); break;
+            case ErrorDestination.Backup: ShowData(this, new()); break;
+            case ErrorDestination.Shots or ErrorDestination.Assets or ErrorDestination.Tasks:
                 OpenStudio(); studio.RevealDetailedSteps(destination); break;
         }
     }
