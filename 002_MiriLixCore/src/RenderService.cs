@@ -30,12 +30,16 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
           return new{Shot=shot,Visual=a,Info=info,Audio=audio};
         }).ToList();
         string dimensions=_store.GetProjectSettings(project.Id).Aspect switch{"16:9"=>"1280:720","1:1"=>"1080:1080",_=>"720:1280"};
+        // The font is checked before the task is created, so a missing font leaves no queued task.
+        string? font=null;
+        if(!string.IsNullOrWhiteSpace(options.Title)||!string.IsNullOrWhiteSpace(options.EndTitle)||options.BurnSubtitles){
+          font=options.FontPath??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts),"msjh.ttc");
+          if(!Path.IsPathFullyQualified(font)||!File.Exists(font)||!new[]{".ttf",".ttc",".otf"}.Contains(Path.GetExtension(font).ToLowerInvariant()))throw new StudioException("FONT_UNAVAILABLE","請提供支援中文的本機字型檔。");
+        }
         string snapshot=JsonSerializer.Serialize(new{inputs,options,dimensions});
         string task=_store.CreateTask(project.Id,"render.ffmpeg",snapshot,Ids.New()); string work=Path.Combine(_store.DataDirectory,"renders",task); Directory.CreateDirectory(work); File.WriteAllText(Path.Combine(work,"plan.json"),snapshot);
         _store.Write(db=>StudioStore.Exec(db,"INSERT INTO render_plans VALUES($0,$1,$2)",task,episodeId,snapshot));
-        if(!string.IsNullOrWhiteSpace(options.Title)||!string.IsNullOrWhiteSpace(options.EndTitle)||options.BurnSubtitles){
-          string font=options.FontPath??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts),"msjh.ttc");
-          if(!Path.IsPathFullyQualified(font)||!File.Exists(font)||!new[]{".ttf",".ttc",".otf"}.Contains(Path.GetExtension(font).ToLowerInvariant()))throw new StudioException("FONT_UNAVAILABLE","請提供支援中文的本機字型檔。");
+        if(font!=null){
           // The font is copied twice: into fonts/ for the subtitles filter's fontsdir and beside
           // the work files for drawtext, which finds it later by the title-font.* pattern and
           // expects exactly one match.
