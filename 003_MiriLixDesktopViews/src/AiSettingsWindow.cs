@@ -17,7 +17,8 @@ internal sealed class AiSettingsWindow : Window
     {
         Owner = host;
         Title = "AI 執行方式與 API key"; Width = 900; Height = 820; WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        var saved = host.AiSettings.Load();
+        // A damaged settings file opens the defaults, so saving here rebuilds it (AI_SETTINGS_INVALID).
+        AiSettings saved; try { saved = host.AiSettings.Load(); } catch (StudioException) { saved = AiSettings.Default; }
         var panel = new StackPanel { Margin = new Thickness(24) }; Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         panel.Children.Add(new TextBlock { Text = "選擇本機或雲端 AI", FontSize = 24, FontWeight = FontWeights.SemiBold });
         panel.Children.Add(new TextBlock { Text = gpuDetected ? "已偵測到 NVIDIA GPU，預設建議本機模型。仍可選擇 OpenAI 或 Gemini。偵測成功不代表模型相容性已通過。" : "未確認可用 NVIDIA GPU（也可能是偵測失敗）。可選雲端 AI，不必安裝本機模型；也可重新偵測或先手動編輯。", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 12) });

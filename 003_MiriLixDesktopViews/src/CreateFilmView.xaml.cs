@@ -190,6 +190,7 @@ public partial class CreateFilmView : UserControl
 
     async void StartFilm(object sender, RoutedEventArgs e)
     {
+        string? runId = null;
         await host.RunAsync(() =>
         {
             model.Validate();
@@ -209,10 +210,11 @@ public partial class CreateFilmView : UserControl
                 model.Route,
                 true,
                 model.ReviewStoryboard);
-            var run = host.NewPipeline().Start(request);
-            host.OpenRun(run.Id, true);
+            runId = host.NewPipeline().Start(request).Id;
             return Task.CompletedTask;
         });
+        // The run starts once this action has ended; while it runs the host refuses a second one.
+        if (runId != null) host.OpenRun(runId, true);
     }
 
     async void ResumeRun(object sender, RoutedEventArgs e)

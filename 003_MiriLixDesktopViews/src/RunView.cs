@@ -184,6 +184,8 @@ public partial class RunView : UserControl
         // Cancels any in-flight action before the run is marked cancelled, so the running step
         // stops at its token.
         stopper?.Cancel();
+        // The stopped step ends on its own; the host takes the cancel only once it is idle.
+        while (host.IsBusy) await Task.Delay(100);
         await host.RunAsync(() =>
         {
             Pipeline().Cancel(model.RunId);

@@ -12,7 +12,7 @@ namespace MiriLix.Core.Cloud;
 public sealed record AiSettings(string Mode, string OpenAiText, string OpenAiImage, string OpenAiSpeech, string OpenAiVideo,
     string GeminiText, string GeminiImage, string GeminiSpeech, string GeminiVideo)
 {
-    internal static readonly AiSettings Default = new("auto", "gpt-4.1-2025-04-14", "gpt-image-2.5-sunburst", "gpt-4o-mini-tts", "sora-2",
+    public static readonly AiSettings Default = new("auto", "gpt-4.1-2025-04-14", "gpt-image-2.5-sunburst", "gpt-4o-mini-tts", "sora-2",
         "gemini-3.6-flash", "gemini-3.1-flash-image", "gemini-3.1-flash-tts-preview", "veo-3.1-generate-preview");
 
     /// <summary>Only the two cloud modes name a provider; "auto" never picks a paid cloud by itself.</summary>
