@@ -8,7 +8,7 @@ public sealed partial record CreativePreparation
     /// Reads a preparation in the instruction's shape and checks every rule the instruction gives:
     /// the schema id, 0–100 characters and 1–100 scenes with unique names, 1–500 shots of
     /// 500–60000 ms that name only defined scenes and at most 20 defined characters, and a total
-    /// no longer than the longest film. Anything else is PREPARATION_INVALID and nothing is kept.
+    /// within the bounds of the longest film. Anything else is PREPARATION_INVALID and nothing is kept.
     /// </summary>
     static CreativePreparation ParseCore(string json)
     {
@@ -30,8 +30,8 @@ public sealed partial record CreativePreparation
                 s.DurationMs is < 500 or > 60000 || !scenes.Contains(s.Scene) || s.Characters is null || s.Characters.Length > 20 ||
                 s.Characters.Distinct(StringComparer.Ordinal).Count() != s.Characters.Length || !s.Characters.All(characters.Contains)))
             throw Invalid("分鏡需 1–500 鏡、每鏡 0.5–60 秒，且只能使用已定義的場景與最多 20 位已定義角色。");
-        if (prepared.TotalDurationMs > MaxTargetDurationMs)
-            throw Invalid($"總長超過 {MaxTargetDurationMs / 60000} 分鐘。");
+        if (prepared.TotalDurationMs > Bounds(MaxTargetDurationMs).Hi)
+            throw Invalid($"總長超過最長影片 {MaxTargetDurationMs / 60000} 分鐘的容許範圍。");
         return prepared;
     }
 

@@ -20,6 +20,8 @@ public sealed class LocalEngineTests : IDisposable
     [InlineData(Storyboard, 0, null)]
     [InlineData(Plan, 2000, null)]
     [InlineData(Plan, 10000, "PREPARATION_INVALID")]
+    [InlineData("""{"schema":"mirilix.native.preparation/1","characters":[],"scenes":[{"name":"街口","description":"雨夜"}],"shots":[{"visual":"v","dialogue":"","duration_ms":2000,"scene":"車站","characters":[],"voice_direction":""}]}""", 0, "PREPARATION_INVALID")]
+    [InlineData("""{"schema":"mirilix.native.preparation/1","characters":[{"name":"小明","description":"a"},{"name":"小明","description":"b"}],"scenes":[{"name":"街口","description":"雨夜"}],"shots":[{"visual":"v","dialogue":"","duration_ms":2000,"scene":"街口","characters":["小明"],"voice_direction":""}]}""", 0, "PREPARATION_INVALID")]
     [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[]}""", 0, "OUTPUT_INVALID")]
     [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[{"visual":"v","duration_ms":3000,"route":"i2v"}],"run":"x"}""", 0, "OUTPUT_INVALID")]
     [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[{"visual":"v","duration_ms":3000,"route":"i2v","camera":"x"}]}""", 0, "OUTPUT_INVALID")]
