@@ -14,9 +14,15 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        // An abandoned mutex still passes ownership to this thread. When another process holds it
-        // (the installer launching the studio after an update), the studio starts without it.
+        // An abandoned mutex still passes ownership to this thread. When another process holds it,
+        // another studio is running or the installer is replacing files: the studio says so and ends.
         try { ownsRunning = running.WaitOne(0); } catch (AbandonedMutexException) { ownsRunning = true; }
+        if (!ownsRunning)
+        {
+            MessageBox.Show("MiriLix Studio 已在執行，或正在安裝更新。請使用已開啟的視窗，或等更新完成後再開啟。", "MiriLix Studio", MessageBoxButton.OK, MessageBoxImage.Information);
+            Shutdown(0);
+            return;
+        }
         try
         {
             var window = new MainWindow();

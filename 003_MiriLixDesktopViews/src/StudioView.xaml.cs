@@ -253,9 +253,10 @@ public partial class StudioView : UserControl {
     /// </summary>
     private async void SelectAsset(object sender, RoutedEventArgs e) => await host.RunAsync(() => { if (Asset is null || SelectionShot.SelectedItem is not Shot shot) throw new InvalidOperationException("請選擇素材和鏡頭。"); if (Asset.Kind != ((ComboBoxItem)Stage.SelectedItem).Tag!.ToString()) throw new InvalidOperationException("素材類型與選用用途不同，請選擇正確的圖片、影片或配音。"); host.Store.ApproveAsset(Asset.Id, true); host.Store.SelectAsset(shot.Id, ((ComboBoxItem)Stage.SelectedItem).Tag!.ToString()!, Asset.Id); RefreshAssets(); LoadShot(); host.Notice("已核可並選用素材；回到製作總覽可繼續下一個鏡頭。"); return Task.CompletedTask; }, null);
     private async void ExportAsset(object sender, RoutedEventArgs e) {
-        // The asset is verified before the dialog opens. The copy is told not to overwrite, so an
-        // existing target file makes the export fail.
-        if (Asset is null) return; host.Store.VerifyAsset(Asset); var source = Asset.Path; var picker = new SaveFileDialog { FileName = Path.GetFileName(source) };
+        // The asset is verified before the dialog opens, and a failed check is shown as an action's
+        // error. The copy is told not to overwrite, so an existing target file makes the export fail.
+        if (Asset is null) return; var verified = false; await host.RunAsync(() => { host.Store.VerifyAsset(Asset); verified = true; return Task.CompletedTask; });
+        if (!verified) return; var source = Asset.Path; var picker = new SaveFileDialog { FileName = Path.GetFileName(source) };
         if (picker.ShowDialog(host) != true) return; await host.RunAsync(() => { File.Copy(source, picker.FileName, false); return Task.CompletedTask; }, "素材已匯出。");
     }
     /// <summary>
@@ -577,7 +578,7 @@ public partial class StudioView : UserControl {
     private async Task ContinueTask(bool retry) {
         if (Tasks.SelectedItem is not StudioTask task) { host.Notice("請先選擇任務。"); return; }
         // Render tasks are not resumed here; the output button creates a new file instead.
-        if (task.Operation == "render") { host.Notice("影片輸出請使用下方輸出按鈕，建立新的成片檔案。"); return; }
+        if (task.Operation == "render.ffmpeg") { host.Notice("影片輸出請使用下方輸出按鈕，建立新的成片檔案。"); return; }
         void Progress(EngineProgress p) => host.Notice(p.Message);
         await host.RunAsync(async () => {
             try {

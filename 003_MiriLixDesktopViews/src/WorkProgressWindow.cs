@@ -2,17 +2,19 @@ namespace MiriLix.Desktop.Views;
 
 /// <summary>
 /// A small modeless window for a long batch: the latest message, a busy bar and a stop button that
-/// cancels Token. Closing it also cancels; the caller closes it when the work ends.
+/// cancels Token. Closing it, or the owner's lifetime ending, also cancels; the caller closes it
+/// when the work ends.
 /// </summary>
 internal sealed class WorkProgressWindow : Window
 {
-    private readonly CancellationTokenSource source = new();
+    private readonly CancellationTokenSource source;
     private readonly TextBlock message = new() { TextWrapping = TextWrapping.Wrap, MinHeight = 40 };
 
     public CancellationToken Token => source.Token;
 
-    public WorkProgressWindow(Window owner, string title)
+    public WorkProgressWindow(MainWindow owner, string title)
     {
+        source = CancellationTokenSource.CreateLinkedTokenSource(owner.Lifetime.Token);
         Owner = owner; Title = title; Width = 480; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
         WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
         var panel = new StackPanel { Margin = new Thickness(16) }; Content = panel;

@@ -34,11 +34,11 @@ public static class EnvironmentScanner{
  /// </summary>
  public static bool Ready(bool gpu,bool recentRestart,long freeSpace,bool mediaReady,bool fontReady,IEnumerable<string> operations){var set=operations.ToHashSet();return gpu&&recentRestart&&freeSpace>=MinimumFreeBytes&&mediaReady&&fontReady&&set.Contains("script.plan")&&(set.Contains("image.compose")||set.Contains("image.generate"))&&set.Contains("video.i2v")&&set.Contains("audio.tts");}
  /// <summary>
- /// Windows flags a pending restart with the servicing and Windows Update registry keys; Debian
- /// and Ubuntu leave /var/run/reboot-required.
+ /// Windows flags a pending restart with the servicing and Windows Update registry keys; off
+ /// Windows no restart is pending.
  /// </summary>
  static bool RestartPending(){
-  if(!OperatingSystem.IsWindows())return File.Exists("/var/run/reboot-required");
+  if(!OperatingSystem.IsWindows())return false;
   using var servicing=Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending");using var update=Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
   return servicing is not null||update is not null;
  }

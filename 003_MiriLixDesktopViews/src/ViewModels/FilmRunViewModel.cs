@@ -6,7 +6,7 @@ namespace MiriLix.Desktop.ViewModels;
 
 /// <summary>
 /// One pipeline run as the run and result pages show it, read back from the store on each Refresh;
-/// Apply only updates the live text between refreshes.
+/// Apply updates the live text and the shot rows between refreshes.
 /// </summary>
 public sealed class FilmRunViewModel(StudioStore store, string runId) : INotifyPropertyChanged
 {
@@ -54,7 +54,7 @@ public sealed class FilmRunViewModel(StudioStore store, string runId) : INotifyP
         var subjects = store.ListSheetSubjects(run.ProjectId).Where(s => bound.Contains(s.RevisionId)).ToArray();
         Sheets.Clear();
         foreach (var subject in subjects)
-            Sheets.Add(new SheetRow(subject.RevisionId, subject.Kind, $"{(subject.Kind == "scene" ? "場景" : "角色")} {subject.Name}{(subject.Ready ? "" : "（尚無定妝圖）")}", subject.Ready));
+            Sheets.Add(new SheetRow(subject.RevisionId, subject.Kind, $"{(subject.Kind == "scene" ? "場景" : "角色")} {subject.Name}{(subject.Ready ? "" : "（尚無定妝圖）")}"));
         SheetsReady = subjects.All(s => s.Ready);
         var atSheets = Stage == FilmPipeline.Sheets;
         AwaitingSheets = atSheets && State == "paused" && SheetsReady && steps.Any(s => s.Stage == FilmPipeline.Sheets);
@@ -78,10 +78,12 @@ public sealed class FilmRunViewModel(StudioStore store, string runId) : INotifyP
     }
 
     /// <summary>
-    /// A progress report from a running pipeline: the live text and, for a shot's step, its row.
+    /// A progress report from a running pipeline: the live text and, for a shot's step, its row. The
+    /// storyboard step makes the shots mid-run, so a shot's step without a row reads the rows in.
     /// </summary>
     public void Apply(PipelineStep step)
     {
+        if (step.Stage is FilmPipeline.ShotImages or FilmPipeline.ShotVideos or FilmPipeline.Voice && Shots.All(row => row.ShotId != step.TargetId)) Refresh();
         Detail = $"{FilmPipeline.StageLabel(step.Stage)} · {StateLabel(step.State)}" + (string.IsNullOrWhiteSpace(step.Detail) ? "" : "\n" + step.Detail);
         for (var i = 0; i < Shots.Count; i++)
             if (Shots[i].ShotId == step.TargetId) Shots[i] = Shots[i] with { Title = ShotTitle(Shots[i].Number, step) };
@@ -107,4 +109,4 @@ public sealed class FilmRunViewModel(StudioStore store, string runId) : INotifyP
 public sealed record ShotRow(string ShotId, int Number, string Title);
 
 /// <summary>A character or scene that needs a sheet picture; Name is the line the list shows.</summary>
-public sealed record SheetRow(string RevisionId, string Kind, string Name, bool Ready);
+public sealed record SheetRow(string RevisionId, string Kind, string Name);
