@@ -2,10 +2,10 @@
 // promises nothing about how they really answer. Handed to CloudHttp as its HttpMessageHandler, it
 // answers only the routes CloudAdapter and GeminiDiagnostics call, refuses a request without the
 // right key as each provider does, and computes every answer from the request it was sent: a
-// storyboard or preparation from the script (one shot per sentence, the target duration kept,
-// every named material kept), solid-colour PNGs whose colour comes from the prompt at the asked
-// size, a tone as long as the text in the asked audio format, and a video of the asked seconds
-// made from the sent image with ffmpeg. A video job is pending on its first poll and done from
+// storyboard or preparation from the script (shots of 3 to 8 seconds that fill the target, the
+// sentences spread over them, every named material kept), solid-colour PNGs whose colour comes
+// from the prompt at the asked size, a tone as long as the text in the asked audio format, and a
+// video of the asked seconds made from the sent image with ffmpeg. A video job is pending on its first poll and done from
 // the second. Every request that reaches it is recorded in Received.
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -69,7 +69,7 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
         var video = Regex.Match(path, "^/v1/videos/([A-Za-z0-9_-]+)(/content)?$");
         if (method == HttpMethod.Get && video.Success && jobs.TryGetValue(video.Groups[1].Value, out var job))
         {
-            if (!video.Groups[2].Success) return Json(OpenAiVideo(video.Groups[1].Value, job, Interlocked.Increment(ref job.Polls) > 1 ? "completed" : "in_progress"));
+            if (!video.Groups[2].Success) return Json(OpenAiVideo(video.Groups[1].Value, Interlocked.Increment(ref job.Polls) > 1 ? "completed" : "in_progress"));
             return job.Polls > 1 ? Bytes(await VideoAsync(job, token), "video/mp4") : OpenAiError(404, "Video is not ready yet.", null);
         }
         if (method != HttpMethod.Post) return OpenAiError(404, $"Invalid URL ({method} {path})", null);
@@ -85,7 +85,7 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
                     return OpenAiError(400, "Inpaint image must match the requested width and height", null);
                 var id = "video_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
                 jobs[id] = new Job(image, Field("size"), int.Parse(Field("seconds"), CultureInfo.InvariantCulture));
-                return Json(OpenAiVideo(id, jobs[id], "queued"));
+                return Json(OpenAiVideo(id, "queued"));
             }
             if (path == "/v1/images/edits")
             {
@@ -93,7 +93,7 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
                 // The mask must carry transparency and match the first image's size.
                 if (form.TryGetValue("mask", out var mask) && (Png(mask[0]) is not { Alpha: true } m || Png(first) is not { } i || (m.W, m.H) != (i.W, i.H)))
                     return OpenAiError(400, "Invalid mask image: the mask must be a PNG with an alpha channel and the same size as the image.", null);
-                return Json(new JsonObject { ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(await ImageAsync(Field("prompt"), first, token)) }) });
+                return Json(new JsonObject { ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(await ImageAsync(Field("prompt"), first, token)) }) });
             }
         }
         var json = JsonNode.Parse(body)!.AsObject();
@@ -104,11 +104,11 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
                 var text = input is JsonValue ? input.GetValue<string>() : string.Concat(input[0]!["content"]!.AsArray().Where(c => c?["type"]?.GetValue<string>() == "input_text").Select(c => c!["text"]!.GetValue<string>()));
                 return Json(new JsonObject
                 {
-                    ["id"] = "resp_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12)), ["object"] = "response", ["status"] = "completed", ["model"] = json["model"]?.DeepClone(),
-                    ["output"] = new JsonArray(new JsonObject { ["type"] = "message", ["role"] = "assistant", ["content"] = new JsonArray(new JsonObject { ["type"] = "output_text", ["text"] = Plan(text, json["instructions"]?.GetValue<string>() ?? "") }) })
+                    ["id"] = "resp_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12)), ["status"] = "completed",
+                    ["output"] = new JsonArray(new JsonObject { ["type"] = "message", ["content"] = new JsonArray(new JsonObject { ["type"] = "output_text", ["text"] = Plan(text, json["instructions"]?.GetValue<string>() ?? "") }) })
                 });
             case "/v1/images/generations":
-                return Json(new JsonObject { ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(await ImageAsync(json["prompt"]!.GetValue<string>(), null, token)) }) });
+                return Json(new JsonObject { ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(await ImageAsync(json["prompt"]!.GetValue<string>(), null, token)) }) });
             case "/v1/audio/speech":
                 var format = json["response_format"]?.GetValue<string>() ?? "mp3";
                 return Bytes(await SpeechAsync(json["input"]!.GetValue<string>(), format == "pcm" ? "s16le" : format, 24000, token), "audio/" + format);
@@ -124,7 +124,7 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
         if (method == HttpMethod.Get)
         {
             if (model.Success && !model.Groups[2].Success)
-                return Json(new JsonObject { ["name"] = "models/" + model.Groups[1].Value, ["displayName"] = model.Groups[1].Value, ["supportedGenerationMethods"] = new JsonArray("generateContent") });
+                return Json(new JsonObject { ["name"] = "models/" + model.Groups[1].Value });
             if (operation.Success && jobs.TryGetValue(operation.Groups[2].Value, out var job))
             {
                 var reply = new JsonObject { ["name"] = operation.Groups[1].Value, ["done"] = Interlocked.Increment(ref job.Polls) > 1 };
@@ -167,9 +167,9 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
             var image = json["generationConfig"]?["responseModalities"]?.AsArray().Any(m => m?.GetValue<string>() == "IMAGE") == true;
             var first = parts.Select(p => p?["inlineData"]?["data"]?.GetValue<string>()).OfType<string>().Select(Convert.FromBase64String).FirstOrDefault();
             JsonNode answer = image
-                ? new JsonArray(new JsonObject { ["text"] = "Here is the image." }, new JsonObject { ["inlineData"] = new JsonObject { ["mimeType"] = "image/png", ["data"] = Convert.ToBase64String(await ImageAsync(text, first, token)) } })
+                ? new JsonArray(new JsonObject { ["inlineData"] = new JsonObject { ["mimeType"] = "image/png", ["data"] = Convert.ToBase64String(await ImageAsync(text, first, token)) } })
                 : new JsonArray(new JsonObject { ["text"] = Plan(text, json["systemInstruction"]?["parts"]?[0]?["text"]?.GetValue<string>() ?? "") });
-            return Json(new JsonObject { ["candidates"] = new JsonArray(new JsonObject { ["content"] = new JsonObject { ["role"] = "model", ["parts"] = answer }, ["finishReason"] = "STOP", ["index"] = 0 }), ["modelVersion"] = model.Groups[1].Value });
+            return Json(new JsonObject { ["candidates"] = new JsonArray(new JsonObject { ["content"] = new JsonObject { ["parts"] = answer }, ["finishReason"] = "STOP" }) });
         }
         return GoogleError(404, "Requested entity was not found.", "NOT_FOUND");
     }
@@ -186,21 +186,30 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
         var sentences = Regex.Matches(script, "[^。！？!?\n]+[。！？!?]*").Select(m => m.Value.Trim()).Where(s => s.Length > 0).ToArray();
         var bounds = Regex.Match(instruction, "相加必須落在 (\\d+) 到 (\\d+) 毫秒");
         var target = bounds.Success ? (int.Parse(bounds.Groups[1].Value) + int.Parse(bounds.Groups[2].Value)) / 2 : 0;
-        // Without a target each shot lasts long enough for its line to be spoken.
-        int Duration(int i) => target > 0 ? target / sentences.Length + (i == 0 ? target % sentences.Length : 0) : Math.Clamp(sentences[i].Length * 150 + 1500, 2000, 60000);
+        // With a target the shot count comes from it at the stated 3 to 8 seconds a shot, one shot a
+        // sentence where that fits, and the sentences are spread over the shots: a shot holds the
+        // lines that start in it and shows the last line begun. Without a target there is a shot a
+        // sentence, long enough for its line to be spoken.
+        var count = target > 0 ? Math.Min(500, Math.Max((target + 7999) / 8000, Math.Min(sentences.Length, target / 3000))) : sentences.Length;
+        int Duration(int i) => target > 0 ? target / count + (i < target % count ? 1 : 0) : Math.Clamp(sentences[i].Length * 150 + 1500, 2000, 60000);
+        string Visual(int i) => sentences[i * sentences.Length / count];
+        string Dialogue(int i) => string.Concat(sentences.Where((_, j) => j * count / sentences.Length == i));
         if (!instruction.Contains("mirilix.native.preparation/1"))
-            return new JsonObject { ["schema"] = "mirilix.native.storyboard/1", ["shots"] = new JsonArray([.. sentences.Select((s, i) => new JsonObject { ["visual"] = s, ["dialogue"] = s, ["duration_ms"] = Duration(i), ["route"] = "i2v" })]) }.ToJsonString();
+            return new JsonObject { ["schema"] = "mirilix.native.storyboard/1", ["shots"] = new JsonArray([.. Enumerable.Range(0, count).Select(i => new JsonObject { ["visual"] = Visual(i), ["dialogue"] = Dialogue(i), ["duration_ms"] = Duration(i), ["route"] = "i2v" })]) }.ToJsonString();
+        // The materials section names the characters and scenes; without it, a scene is named from
+        // the story's first sentence, and there are no characters, as the instruction allows.
         string[] Named(string pattern) => [.. Regex.Matches(text, pattern).Select(m => m.Groups[1].Value).Distinct()];
-        var characters = Named("角色「(.+?)」的外觀參考") is { Length: > 0 } named ? named : ["主角"];
-        var scenes = Named("場景「(.+?)」的環境參考") is { Length: > 0 } places ? places : ["主場景"];
+        var characters = Named("角色「(.+?)」的外觀參考");
+        var scenes = Named("場景「(.+?)」的環境參考") is { Length: > 0 } places ? places : [sentences[0].Split('，', '。', '！', '？', ',', '!', '?')[0] is var clause && clause.Length > 20 ? clause[..20] : clause];
         JsonArray References(string[] names, string kind) => [.. names.Select(n => new JsonObject { ["name"] = n, ["description"] = $"{kind}「{n}」，出自：{sentences[0]}" })];
         return new JsonObject
         {
             ["schema"] = "mirilix.native.preparation/1", ["characters"] = References(characters, "角色"), ["scenes"] = References(scenes, "場景"),
-            ["shots"] = new JsonArray([.. sentences.Select((s, i) => new JsonObject
+            ["shots"] = new JsonArray([.. Enumerable.Range(0, count).Select(i => new JsonObject
             {
-                ["visual"] = s, ["dialogue"] = s, ["duration_ms"] = Duration(i), ["scene"] = scenes[i % scenes.Length],
-                ["characters"] = new JsonArray([.. characters.Take(20).Select(c => JsonValue.Create(c))]), ["voice_direction"] = "旁白，語氣平穩"
+                ["visual"] = Visual(i), ["dialogue"] = Dialogue(i), ["duration_ms"] = Duration(i), ["scene"] = scenes[i % scenes.Length],
+                ["characters"] = new JsonArray([.. characters.Take(20).Select(c => JsonValue.Create(c))]),
+                ["voice_direction"] = Dialogue(i).Length == 0 ? "無配音" : $"旁白，{(Dialogue(i).EndsWith('！') || Dialogue(i).EndsWith('!') ? "語氣激動" : Dialogue(i).EndsWith('？') || Dialogue(i).EndsWith('?') ? "語帶疑問" : "語氣平穩")}，約 {Dialogue(i).Length * SpeechSecondsPerCharacter:0.#} 秒"
             })])
         }.ToJsonString();
     }
@@ -271,8 +280,7 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
 
     private static HttpResponseMessage Json(JsonNode node, int status = 200) => new((HttpStatusCode)status) { Content = new StringContent(node.ToJsonString(), Encoding.UTF8, "application/json") };
     private static HttpResponseMessage Bytes(byte[] bytes, string type) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) { Headers = { ContentType = new(type) } } };
-    private static JsonObject OpenAiVideo(string id, Job job, string status) => new()
-    { ["id"] = id, ["object"] = "video", ["status"] = status, ["progress"] = status == "completed" ? 100 : 0, ["seconds"] = job.Seconds.ToString(CultureInfo.InvariantCulture), ["size"] = job.Size };
+    private static JsonObject OpenAiVideo(string id, string status) => new() { ["id"] = id, ["status"] = status };
     private static HttpResponseMessage OpenAiError(int status, string message, string? code) =>
         Json(new JsonObject { ["error"] = new JsonObject { ["message"] = message, ["type"] = "invalid_request_error", ["param"] = null, ["code"] = code } }, status);
     private static HttpResponseMessage GoogleError(int status, string message, string state) =>

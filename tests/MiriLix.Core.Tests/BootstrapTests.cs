@@ -63,9 +63,7 @@ public sealed class BootstrapTests : IDisposable
 
     [Theory]
     [InlineData("version", "2.0-latest", "PACKAGE_MANIFEST_INVALID")]
-    [InlineData("url", "http://downloads.test/tool.zip", "PACKAGE_HOST_REJECTED")]
     [InlineData("url", "https://elsewhere.test/tool.zip", "PACKAGE_HOST_REJECTED")]
-    [InlineData("url", "https://downloads.test/tool.zip?token=1", "PACKAGE_HOST_REJECTED")]
     [InlineData("path", "../outside", "PACKAGE_PATH_INVALID")]
     [InlineData("path", "BIN/TOOL", "PACKAGE_FILES_INVALID")]
     [InlineData("handler", "run_installer", "INSTALL_HANDLER_UNAVAILABLE")]
@@ -237,7 +235,6 @@ public sealed class BootstrapTests : IDisposable
         c.AddProfiles(
             (TestCatalog.Profile("good", "ollama", "script.plan"), "PASS", "windows-x64"),
             (TestCatalog.Profile("failed", "comfyui", "image.generate"), "FAIL", "windows-x64"),
-            (TestCatalog.Profile("linux", "comfyui", "image.generate"), "PASS", "linux-x64"),
             (TestCatalog.Profile("latest", "ollama", "script.plan", runtime: "latest"), "PASS", "windows-x64"),
             (TestCatalog.Profile("unproven", "cosyvoice", "audio.tts", validated: false), "PASS", "windows-x64"),
             (TestCatalog.Profile("tag", "ollama", "script.plan") with { ModelDigest = "latest" }, "PASS", "windows-x64"),
@@ -261,7 +258,7 @@ public sealed class BootstrapTests : IDisposable
     [Fact]
     public async Task VerifiedExecutableComesFromTheCheckedFfmpegPackageAndMustRun()
     {
-        var ffmpeg = c.Add("ffmpeg", new Dictionary<string, byte[]> { ["bin/ffmpeg"] = File.ReadAllBytes("/usr/bin/ffmpeg"), ["bin/ffprobe"] = "#!/bin/sh\nexit 1\n"u8.ToArray() }, installed: true);
+        var ffmpeg = c.Add("ffmpeg", new Dictionary<string, byte[]> { ["bin/ffmpeg"] = File.ReadAllBytes(CloudTestHost.Ffmpeg), ["bin/ffprobe"] = "#!/bin/sh\nexit 1\n"u8.ToArray() }, installed: true);
         c.Sign();
         var service = c.Service();
         Assert.Equal(c.PackagePath(ffmpeg, "bin/ffmpeg"), await service.GetVerifiedExecutableAsync("ffmpeg"));

@@ -41,8 +41,8 @@ internal sealed class CloudTestHost : IDisposable
     public FilmPipeline Pipeline(Func<CloudBatch, bool>? confirm = null) =>
         new(Store, Generation, new RenderService(Store, Ffmpeg)) { ConfirmCloud = (batch, _) => Task.FromResult(confirm?.Invoke(batch) ?? true) };
 
-    public FilmRequest Film(string route, int targetMs = 0) =>
-        new(ProjectId, EpisodeId, Sentence, targetMs, [], Path.Combine(Root, route + ".mp4"), new RenderOptions("雨中車站", "感謝觀賞", true, Font), route);
+    public FilmRequest Film(string route, int targetMs = 0, string script = Sentence) =>
+        new(ProjectId, EpisodeId, script, targetMs, [], Path.Combine(Root, route + ".mp4"), new RenderOptions("雨中車站", "感謝觀賞", true, Font), route);
 
     /// <summary>Confirms and sends one request as the generation window does: PrepareCloud, AcceptCloud, GenerateAsync.</summary>
     public Task<GenerationResult> SendAsync(GenerationRequest request) => Generation.GenerateAsync(Generation.AcceptCloud(Generation.PrepareCloud(request)));
@@ -50,11 +50,22 @@ internal sealed class CloudTestHost : IDisposable
     /// <summary>A PNG drawn by an ffmpeg lavfi source, imported and approved.</summary>
     public Asset Picture(string source)
     {
-        var path = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".png");
-        using (var process = Process.Start(Ffmpeg, ["-v", "error", "-f", "lavfi", "-i", source, "-frames:v", "1", path])) process.WaitForExit();
-        var asset = Store.ImportAsset(ProjectId, path);
+        var asset = Store.ImportAsset(ProjectId, Media(Root, Guid.NewGuid().ToString("N") + ".png", "-f", "lavfi", "-i", source, "-frames:v", "1"));
         Store.ApproveAsset(asset.Id, true);
         return asset with { Approved = true };
+    }
+
+    /// <summary>Makes a small real media file with ffmpeg, from lavfi sources for the tests that need one.</summary>
+    public static string Media(string directory, string name, params string[] arguments)
+    {
+        var path = Path.Combine(directory, name);
+        var start = new ProcessStartInfo(Ffmpeg) { RedirectStandardError = true };
+        foreach (var argument in (string[])["-v", "error", "-y", .. arguments, path]) start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, error);
+        return path;
     }
 
     public MediaInfo Probe(string assetId) => Store.ProbeMedia(Store.ListAssets(ProjectId).Single(a => a.Id == assetId).Path);

@@ -10,22 +10,23 @@ namespace MiriLix.Core.Tests;
 public sealed class FilmTests
 {
     [Theory]
-    [InlineData("openai", FilmPipeline.AiFull)]
-    [InlineData("gemini", FilmPipeline.StillStoryboard)]
-    public async Task FilmFromOneSentenceSucceeds(string provider, string route)
+    [InlineData("openai")]
+    [InlineData("gemini")]
+    public async Task FilmFromOneSentenceSucceeds(string provider)
     {
+        const string second = "列車進站時，她終於笑了。";
         using var host = new CloudTestHost(provider);
         var pipeline = host.Pipeline();
-        var run = pipeline.Start(host.Film(route, 10_000));
+        var run = pipeline.Start(host.Film(FilmPipeline.AiFull, 30_000, CloudTestHost.Sentence + second));
         Assert.Equal(("paused", FilmPipeline.Sheets), State(await pipeline.ContinueAsync(run.Id)));
         pipeline.ApproveSheets(run.Id);
         run = await pipeline.ContinueAsync(run.Id);
         Assert.True(run.State == "succeeded", run.Detail);
-        // 2 s opening title, one 6 s shot, 2 s closing title.
-        Assert.Equal(10, host.Store.ProbeMedia(run.Detail).DurationSeconds, 0.3);
-        Assert.Matches($"00:00:02,000 --> 00:00:08,000\r?\n{CloudTestHost.Sentence}", File.ReadAllText(Path.ChangeExtension(run.Detail, ".srt")));
-        var stages = host.Store.ListSelections(host.Store.ListShots(run.EpisodeId).Single().Id).Select(s => s.Stage).Order();
-        Assert.Equal(route == FilmPipeline.AiFull ? ["audio", "image", "video"] : ["audio", "image"], stages);
+        // 2 s opening title, four 6.5 s shots (each clip 8 s), 2 s closing title; the two lines open the first and third shots.
+        Assert.Equal(30, host.Store.ProbeMedia(run.Detail).DurationSeconds, 0.3);
+        Assert.Matches($"^1\r?\n00:00:02,000 --> 00:00:08,500\r?\n{CloudTestHost.Sentence}\r?\n\r?\n2\r?\n00:00:15,000 --> 00:00:21,500\r?\n{second}\r?\n\r?\n$", File.ReadAllText(Path.ChangeExtension(run.Detail, ".srt")));
+        var stages = host.Store.ListShots(run.EpisodeId).Select(shot => string.Join(",", host.Store.ListSelections(shot.Id).Select(s => s.Stage).Order()));
+        Assert.Equal(["audio,image,video", "image,video", "audio,image,video", "image,video"], stages);
     }
 
     [Fact]
@@ -38,8 +39,8 @@ public sealed class FilmTests
         Assert.Equal(("paused", FilmPipeline.Sheets), State(await pipeline.ContinueAsync(run.Id, stop.Token)));
         Assert.Single(host.Provider.Received); // the plan only: the paused sheets were not sent
         await pipeline.ContinueAsync(run.Id);
-        // Continuing resumed the two stored sheet tasks instead of creating new ones.
-        Assert.Equal(2, host.Store.ListTasks(host.ProjectId).Count(t => t.Operation == "image.generate"));
+        // Continuing resumed the stored sheet task of the story's one scene instead of creating a new one.
+        Assert.Equal(1, host.Store.ListTasks(host.ProjectId).Count(t => t.Operation == "image.generate"));
         pipeline.ApproveSheets(run.Id);
         // The connection drops while the video is pending: the outcome is unknown, so the run asks for a query.
         host.Provider.Unreachable = r => r.RequestUri!.AbsolutePath.Contains("/operations/");
@@ -65,12 +66,11 @@ public sealed class FilmTests
         var pipeline = host.Pipeline();
         var run = pipeline.Start(host.Film(FilmPipeline.StillStoryboard));
         await pipeline.ContinueAsync(run.Id);
-        var subjects = host.Store.ListSheetSubjects(host.ProjectId);
-        var character = subjects.Single(s => s.Kind == "character");
-        var regenerated = await pipeline.RegenerateSheetAsync(run.Id, character.RevisionId);
-        Assert.NotEqual(character.SheetAssetId, regenerated.SheetAssetId);
+        var scene = Assert.Single(host.Store.ListSheetSubjects(host.ProjectId));
+        var regenerated = await pipeline.RegenerateSheetAsync(run.Id, scene.RevisionId);
+        Assert.NotEqual(scene.SheetAssetId, regenerated.SheetAssetId);
         var picture = host.Picture("color=c=green:s=640x480");
-        var uploaded = pipeline.UseSheetPicture(run.Id, subjects.Single(s => s.Kind == "scene").RevisionId, picture.Path);
+        var uploaded = pipeline.UseSheetPicture(run.Id, regenerated.RevisionId, picture.Path);
         Assert.Equal(picture.Sha256, host.Store.ListAssets(host.ProjectId).Single(a => a.Id == uploaded.SheetAssetId).Sha256);
         Assert.Equal(FilmPipeline.ShotImages, pipeline.ApproveSheets(run.Id).Stage);
         var done = await pipeline.ContinueAsync(run.Id);
@@ -81,7 +81,7 @@ public sealed class FilmTests
         var after = host.Store.ListSelections(shot.Id).Single(s => s.Stage == "image").AssetId;
         Assert.NotEqual(before, after);
         Assert.Equal(after, host.Store.GetPipelineStep(run.Id, FilmPipeline.ShotImages, shot.Id)!.AssetId);
-        Assert.Equal((3, 2), (host.Sent("POST", "/v1/images/generations"), host.Sent("POST", "/v1/images/edits"))); // two sheets and one regenerated; the shot and its redo
+        Assert.Equal((2, 2), (host.Sent("POST", "/v1/images/generations"), host.Sent("POST", "/v1/images/edits"))); // the scene's sheet and its regeneration; the shot and its redo
     }
 
     [Fact]

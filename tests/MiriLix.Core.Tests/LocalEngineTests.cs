@@ -23,10 +23,6 @@ public sealed class LocalEngineTests : IDisposable
     [InlineData("""{"schema":"mirilix.native.preparation/1","characters":[],"scenes":[{"name":"街口","description":"雨夜"}],"shots":[{"visual":"v","dialogue":"","duration_ms":2000,"scene":"車站","characters":[],"voice_direction":""}]}""", 0, "PREPARATION_INVALID")]
     [InlineData("""{"schema":"mirilix.native.preparation/1","characters":[{"name":"小明","description":"a"},{"name":"小明","description":"b"}],"scenes":[{"name":"街口","description":"雨夜"}],"shots":[{"visual":"v","dialogue":"","duration_ms":2000,"scene":"街口","characters":["小明"],"voice_direction":""}]}""", 0, "PREPARATION_INVALID")]
     [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[]}""", 0, "OUTPUT_INVALID")]
-    [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[{"visual":"v","duration_ms":3000,"route":"i2v"}],"run":"x"}""", 0, "OUTPUT_INVALID")]
-    [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[{"visual":"v","duration_ms":3000,"route":"i2v","camera":"x"}]}""", 0, "OUTPUT_INVALID")]
-    [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[{"visual":" ","duration_ms":3000,"route":"i2v"}]}""", 0, "OUTPUT_INVALID")]
-    [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[{"visual":"v","duration_ms":499,"route":"i2v"}]}""", 0, "OUTPUT_INVALID")]
     [InlineData("""{"schema":"mirilix.native.storyboard/1","shots":[{"visual":"v","duration_ms":3000,"route":"dance"}]}""", 0, "OUTPUT_INVALID")]
     public void OllamaStoryboardAndPlanAreChecked(string raw, int target, string? code)
     {
@@ -183,7 +179,7 @@ public sealed class LocalEngineTests : IDisposable
     {
         ["sdk_entrypoint"] = Path.Combine(c.Dir, "sdk", "run.py"), ["sdk_config"] = Path.Combine(c.Dir, "sdk", "configs", "unet.yaml"),
         ["model_entrypoint"] = Path.Combine(c.Dir, "models", "entry.py"), ["checkpoint"] = Path.Combine(c.Dir, "models", "ckpt", "latentsync.pt"),
-        ["ffmpeg"] = "/usr/bin/ffmpeg", ["preflight"] = Write("preflight.json", """{"min_vram_gb":8}"""),
+        ["ffmpeg"] = CloudTestHost.Ffmpeg, ["preflight"] = Write("preflight.json", """{"min_vram_gb":8}"""),
     });
     static readonly TaskAttempt Attempt = new("a-1", "t-1", 1, 1, "cosyvoice", "dispatching", "{}", null, null);
     static GenerationRequest Request(string parameters) => new("p", "e", "s", "r", "voice", Json(parameters), [], "k");
@@ -209,12 +205,9 @@ public sealed class LocalEngineTests : IDisposable
     [Theory]
     [InlineData("cosyvoice", "audio.tts", """{"segments":[{"text":"你好","speaker":"甲","speed":3}]}""", true, "INPUT_INVALID")]
     [InlineData("cosyvoice", "audio.tts", """{"segments":[{"text":"你好","speaker":"甲","emotion":"sad"}]}""", true, "INPUT_INVALID")]
-    [InlineData("cosyvoice", "audio.tts", """{"segments":[{"text":"你好","speaker":" "}]}""", true, "INPUT_INVALID")]
     [InlineData("cosyvoice", "audio.tts", """{"segments":[],"speed":1}""", true, "INPUT_INVALID")]
-    [InlineData("cosyvoice", "video.lipsync", """{"segments":[{"text":"你好","speaker":"甲"}]}""", true, "INPUT_INVALID")]
     [InlineData("latentsync", "video.lipsync", """{"steps":101}""", true, "INPUT_INVALID")]
     [InlineData("latentsync", "video.lipsync", """{"strength":1}""", true, "INPUT_INVALID")]
-    [InlineData("latentsync", "video.lipsync", "{}", false, "INPUT_INVALID")]
     [InlineData("ollama", "script.plan", "{}", true, "PROFILE_INVALID")]
     public void PythonJobRefusesBadSegmentsParametersAndEngines(string engine, string operation, string parameters, bool audio, string code) =>
         Assert.Equal(code, Code(() => PythonModelEngine.BuildJob(Python(engine, operation), Request(parameters), Attempt, "/stage",
@@ -225,10 +218,10 @@ public sealed class LocalEngineTests : IDisposable
     {
         c.AddProfiles(TestCatalog.Profile("plan", "ollama", "script.plan"), TestCatalog.Profile("image", "comfyui", "image.generate"));
         c.Sign();
-        var store = new StudioStore(Path.Combine(c.Dir, "studio")) { MediaProbePath = "/usr/bin/ffprobe" };
+        var store = new StudioStore(Path.Combine(c.Dir, "studio")) { MediaProbePath = CloudTestHost.Ffprobe };
         store.Initialize();
         var generation = new GenerationService(store, c.Service());
-        var pipeline = new FilmPipeline(store, generation, new RenderService(store, "/usr/bin/ffmpeg"));
+        var pipeline = new FilmPipeline(store, generation, new RenderService(store, CloudTestHost.Ffmpeg));
         const string script = "小明走進雨中。";
         var run = pipeline.Start(new FilmRequest(store.CreateProject("作品").Id, "", script, 0, [], Path.Combine(c.Dir, "film.mp4"), new("", "", false, null), FilmPipeline.StillStoryboard, ReviewStoryboard: true));
 

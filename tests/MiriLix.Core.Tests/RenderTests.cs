@@ -4,19 +4,18 @@ namespace MiriLix.Core.Tests;
 [Collection("ffmpeg render")]
 public sealed class RenderTests : IDisposable
 {
-    const string Font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
     readonly string dir = Directory.CreateTempSubdirectory("mirilix-render-").FullName;
     readonly StudioStore store;
     readonly string projectId, still, voice, clip;
 
     public RenderTests()
     {
-        store = new StudioStore(Path.Combine(dir, "data")) { MediaProbePath = "/usr/bin/ffprobe" };
+        store = new StudioStore(Path.Combine(dir, "data")) { MediaProbePath = CloudTestHost.Ffprobe };
         store.Initialize();
         projectId = store.CreateProject("作品").Id;
-        still = TestCatalog.Media(dir, "still.png", "-f", "lavfi", "-i", "color=c=blue:s=64x64", "-frames:v", "1");
-        voice = TestCatalog.Media(dir, "voice.wav", "-f", "lavfi", "-i", "sine=frequency=440:duration=0.8");
-        clip = TestCatalog.Media(dir, "clip.mp4", "-f", "lavfi", "-i", "testsrc=size=64x64:rate=30:duration=1.2", "-f", "lavfi", "-i", "sine=duration=1.2",
+        still = CloudTestHost.Media(dir, "still.png", "-f", "lavfi", "-i", "color=c=blue:s=64x64", "-frames:v", "1");
+        voice = CloudTestHost.Media(dir, "voice.wav", "-f", "lavfi", "-i", "sine=frequency=440:duration=0.8");
+        clip = CloudTestHost.Media(dir, "clip.mp4", "-f", "lavfi", "-i", "testsrc=size=64x64:rate=30:duration=1.2", "-f", "lavfi", "-i", "sine=duration=1.2",
             "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest");
     }
 
@@ -35,14 +34,14 @@ public sealed class RenderTests : IDisposable
     }
 
     Task<string> Render(string episode, RenderOptions options, CancellationToken token = default, int expectedMs = 0, string name = "film.mp4") =>
-        new RenderService(store, "/usr/bin/ffmpeg").RenderAsync(episode, Path.Combine(dir, name), token, options, expectedMs);
+        new RenderService(store, CloudTestHost.Ffmpeg).RenderAsync(episode, Path.Combine(dir, name), token, options, expectedMs);
     string RenderState() => store.ListTasks(projectId).First(t => t.Operation == "render.ffmpeg").State;
 
     [Fact]
     public async Task ExpertRenderDrawsTitleCardsBurnsSubtitlesAndWritesTheSrtBeside()
     {
         var episode = Episode((clip, null, "", 1000), (still, voice, "再見", 1000));
-        var film = await Render(episode, new RenderOptions("片頭", "片尾", true, Font));
+        var film = await Render(episode, new RenderOptions("片頭", "片尾", true, CloudTestHost.Font));
         Assert.Equal(6.0, store.ProbeMedia(film).DurationSeconds, 0.3);
         // The cue starts after the two-second title and the silent first shot.
         Assert.Equal("1\n00:00:03,000 --> 00:00:04,000\n再見", File.ReadAllText(Path.ChangeExtension(film, ".srt")).Trim());
@@ -85,7 +84,7 @@ public sealed class RenderTests : IDisposable
         Assert.Equal("VIDEO_TOO_SHORT", await Code(() => Render(Episode((clip, null, "", 1300)), plain)));
         Assert.Equal("FONT_UNAVAILABLE", await Code(() => Render(ok, new RenderOptions("片頭", "", false, Path.Combine(dir, "taken.srt")))));
         Assert.Empty(store.ListTasks(projectId));
-        Assert.Equal("INPUT_INVALID", await Code(() => Render(ok, new RenderOptions(new string('長', 201), "", false, Font))));
+        Assert.Equal("INPUT_INVALID", await Code(() => Render(ok, new RenderOptions(new string('長', 201), "", false, CloudTestHost.Font))));
         Assert.Equal("failed", RenderState());
         Assert.Equal("RENDER_DURATION_MISMATCH", await Code(() => Render(ok, plain, expectedMs: 5000)));
         Assert.False(File.Exists(Path.Combine(dir, "film.mp4")));

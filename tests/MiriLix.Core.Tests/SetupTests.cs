@@ -46,7 +46,7 @@ public sealed class SetupTests : IDisposable
         var data = Path.Combine(dir, "data");
         var elsewhere = Directory.CreateDirectory(Path.Combine(dir, "elsewhere")).FullName;
         using (var db = new SqliteConnection($"Data Source={Path.Combine(elsewhere, "studio-native.db")};Pooling=false"))
-        { db.Open(); using var command = db.CreateCommand(); command.CommandText = "CREATE TABLE t(v TEXT); INSERT INTO t VALUES('kept')"; command.ExecuteNonQuery(); }
+        { db.Open(); using var command = db.CreateCommand(); command.CommandText = "CREATE TABLE t(v TEXT); INSERT INTO t VALUES($v)"; command.Parameters.AddWithValue("$v", "kept"); command.ExecuteNonQuery(); }
         Directory.CreateDirectory(Path.Combine(data, "Preferences"));
         File.WriteAllText(Path.Combine(data, "Preferences", "ai.json"), "{}");
         File.WriteAllText(Path.Combine(data, "desktop-settings.json"), JsonSerializer.Serialize(new { Directory = elsewhere }));
@@ -89,7 +89,7 @@ public sealed class SetupTests : IDisposable
     [InlineData(true, Architecture.Arm64, Architecture.X64, true)]
     [InlineData(false, Architecture.X64, Architecture.X64, false)]
     [InlineData(true, Architecture.Arm64, Architecture.Arm64, false)]
-    [InlineData(true, Architecture.X64, Architecture.X86, false)]
+    [InlineData(true, Architecture.X86, Architecture.X64, false)]
     public void PlatformNeedsWindows11AndX64Process(bool windows11, Architecture os, Architecture process, bool allowed) =>
         Assert.Equal(allowed, SetupPlatform.CanInstall(windows11, os, process));
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using Microsoft.Data.Sqlite;
@@ -7,39 +6,29 @@ namespace MiriLix.Core.Tests;
 
 public sealed class StudioStoreTests : IDisposable
 {
-    static string Tool(string name) => Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)
-        .SelectMany(d => new[] { Path.Combine(d, name), Path.Combine(d, name + ".exe") }).First(File.Exists);
-    static readonly string Ffprobe = Tool("ffprobe");
     readonly string root = Path.Combine(Path.GetTempPath(), "mirilix-store-" + Ids.New());
     readonly StudioStore store;
 
     public StudioStoreTests()
     {
-        store = new StudioStore(Path.Combine(root, "data")) { MediaProbePath = Ffprobe };
+        store = new StudioStore(Path.Combine(root, "data")) { MediaProbePath = CloudTestHost.Ffprobe };
         store.Initialize();
     }
 
     public void Dispose() => Directory.Delete(root, true);
 
     /// <summary>A small real PNG or WAV made by ffmpeg.</summary>
-    string Media(string extension)
-    {
-        var path = Path.Combine(root, Ids.New() + "." + extension);
-        var start = new ProcessStartInfo(Tool("ffmpeg")) { RedirectStandardError = true };
-        string[] source = extension == "wav" ? ["sine=d=1"] : ["color=c=red:s=16x16", "-frames:v", "1"];
-        foreach (var arg in (string[])["-v", "error", "-f", "lavfi", "-i", .. source, path]) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        process.WaitForExit();
-        Assert.True(File.Exists(path), process.StandardError.ReadToEnd());
-        return path;
-    }
+    string Media(string extension) => CloudTestHost.Media(root, Ids.New() + "." + extension,
+        ["-f", "lavfi", "-i", .. extension == "wav" ? ["sine=d=1"] : (string[])["color=c=red:s=16x16", "-frames:v", "1"]]);
 
-    static void Sql(string database, string sql)
+    /// <summary>Runs SQL on a database file; the values are bound as $0, $1 and so on.</summary>
+    static void Sql(string database, string sql, params object[] values)
     {
         using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = database, Pooling = false }.ToString());
         db.Open();
         using var command = db.CreateCommand();
         command.CommandText = sql;
+        for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue("$" + i, values[i]);
         command.ExecuteNonQuery();
     }
 
@@ -188,7 +177,7 @@ public sealed class StudioStoreTests : IDisposable
         var png = Media("png");
         File.Copy(png, Path.Combine(media, "a.png"));
         var legacy = Path.Combine(root, "legacy.db");
-        Sql(legacy, $$"""
+        Sql(legacy, """
             CREATE TABLE projects(id,title);CREATE TABLE episodes(id,project_id,title);CREATE TABLE script_revisions(id,episode_id,revision_no,original_text);
             CREATE TABLE shots(id,episode_id,order_index,active_revision_id,archived_at);CREATE TABLE shot_revisions(id,shot_id,revision_no,visual_json,dialogue_json,duration_ms,route);
             CREATE TABLE storage_roots(id,absolute_path);CREATE TABLE assets(id,project_id,root_id,relative_path,sha256,bytes,state);
@@ -196,11 +185,11 @@ public sealed class StudioStoreTests : IDisposable
             INSERT INTO projects VALUES('p','舊作');INSERT INTO episodes VALUES('e','p','一');INSERT INTO script_revisions VALUES('sc','e',1,'劇本');
             INSERT INTO shots VALUES('s1','e',5,'r1',NULL),('s2','e',3,'r2','2024-01-01');
             INSERT INTO shot_revisions VALUES('r1','s1',1,'{"visual_description":"畫面"}','[{"text":"你好"}]',1000,'still_motion'),('r2','s2',1,'"舊"','[]',1000,'still_motion');
-            INSERT INTO storage_roots VALUES('root','{{media}}');INSERT INTO assets VALUES('a','p','root','a.png','{{StudioStore.HashFile(png)}}',{{new FileInfo(png).Length}},'ready');
+            INSERT INTO storage_roots VALUES('root',$0);INSERT INTO assets VALUES('a','p','root','a.png',$1,$2,'ready');
             INSERT INTO approvals VALUES('ap','a','approved','2024');INSERT INTO shot_selection_events VALUES('s1','r1','image','a','2024',1);
-            """);
+            """, media, StudioStore.HashFile(png), new FileInfo(png).Length);
         var target = Path.Combine(root, "imported");
-        var report = StudioStore.ImportLegacyDatabase(legacy, target, Ffprobe);
+        var report = StudioStore.ImportLegacyDatabase(legacy, target, CloudTestHost.Ffprobe);
         Assert.Equal((1, 1, 1, 2, 1), (report.Projects, report.Episodes, report.Scripts, report.Shots, report.Assets));
         var imported = new StudioStore(target);
         var shot = imported.ListShots("e").Single();
@@ -208,7 +197,7 @@ public sealed class StudioStoreTests : IDisposable
         Assert.True(imported.ListAssets("p").Single().Approved);
         Assert.Equal("a", imported.ListSelections("s1").Single().AssetId);
         Assert.True(File.Exists(Path.Combine(target, "legacy-preserved.db")));
-        Throws("IMPORT_TARGET_EXISTS", () => StudioStore.ImportLegacyDatabase(legacy, target, Ffprobe));
+        Throws("IMPORT_TARGET_EXISTS", () => StudioStore.ImportLegacyDatabase(legacy, target, CloudTestHost.Ffprobe));
         var inPlace = Directory.CreateDirectory(Path.Combine(root, "in-place")).FullName;
         File.Copy(legacy, Path.Combine(inPlace, "studio-native.db"));
         Throws("LEGACY_DATABASE", new StudioStore(inPlace).Initialize);

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
@@ -116,19 +115,6 @@ internal sealed class TestCatalog : IDisposable
     }
 
     public void AddProfiles(params ProfileDefinition[] profiles) => AddProfiles([.. profiles.Select(p => (p, "PASS", "windows-x64"))]);
-
-    /// <summary>Makes a small real media file with Debian's ffmpeg from lavfi sources.</summary>
-    public static string Media(string directory, string name, params string[] arguments)
-    {
-        var path = Path.Combine(directory, name);
-        var start = new ProcessStartInfo("/usr/bin/ffmpeg") { RedirectStandardError = true };
-        foreach (var argument in (string[])["-v", "error", "-y", .. arguments, path]) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, error);
-        return path;
-    }
 }
 
 /// <summary>
