@@ -5,8 +5,8 @@
 // storyboard or preparation from the script (shots of 3 to 8 seconds that fill the target, the
 // sentences spread over them, every named material kept), solid-colour PNGs whose colour comes
 // from the prompt at the asked size, a tone as long as the text in the asked audio format, and a
-// video of the asked seconds made from the sent image with ffmpeg. A video job is pending on its first poll and done from
-// the second. Every request that reaches it is recorded in Received.
+// video of the asked seconds made from the sent image with ffmpeg. A video job is pending on its
+// first poll and done from the second. Every request that reaches it is recorded in Received.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
@@ -192,10 +192,10 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
         // sentence, long enough for its line to be spoken.
         var count = target > 0 ? Math.Min(500, Math.Max((target + 7999) / 8000, Math.Min(sentences.Length, target / 3000))) : sentences.Length;
         int Duration(int i) => target > 0 ? target / count + (i < target % count ? 1 : 0) : Math.Clamp(sentences[i].Length * 150 + 1500, 2000, 60000);
-        string Visual(int i) => sentences[i * sentences.Length / count];
-        string Dialogue(int i) => string.Concat(sentences.Where((_, j) => j * count / sentences.Length == i));
+        var shots = Enumerable.Range(0, count).Select(i => (Visual: sentences[i * sentences.Length / count],
+            Dialogue: string.Concat(sentences.Where((_, j) => j * count / sentences.Length == i)), Ms: Duration(i))).ToArray();
         if (!instruction.Contains("mirilix.native.preparation/1"))
-            return new JsonObject { ["schema"] = "mirilix.native.storyboard/1", ["shots"] = new JsonArray([.. Enumerable.Range(0, count).Select(i => new JsonObject { ["visual"] = Visual(i), ["dialogue"] = Dialogue(i), ["duration_ms"] = Duration(i), ["route"] = "i2v" })]) }.ToJsonString();
+            return new JsonObject { ["schema"] = "mirilix.native.storyboard/1", ["shots"] = new JsonArray([.. shots.Select(s => new JsonObject { ["visual"] = s.Visual, ["dialogue"] = s.Dialogue, ["duration_ms"] = s.Ms, ["route"] = "i2v" })]) }.ToJsonString();
         // The materials section names the characters and scenes; without it, a scene is named from
         // the story's first sentence, and there are no characters, as the instruction allows.
         string[] Named(string pattern) => [.. Regex.Matches(text, pattern).Select(m => m.Groups[1].Value).Distinct()];
@@ -205,11 +205,12 @@ public sealed class ProviderStandIn(string openAiKey, string geminiKey, string? 
         return new JsonObject
         {
             ["schema"] = "mirilix.native.preparation/1", ["characters"] = References(characters, "角色"), ["scenes"] = References(scenes, "場景"),
-            ["shots"] = new JsonArray([.. Enumerable.Range(0, count).Select(i => new JsonObject
+            ["shots"] = new JsonArray([.. shots.Select((s, i) => new JsonObject
             {
-                ["visual"] = Visual(i), ["dialogue"] = Dialogue(i), ["duration_ms"] = Duration(i), ["scene"] = scenes[i % scenes.Length],
+                ["visual"] = s.Visual, ["dialogue"] = s.Dialogue, ["duration_ms"] = s.Ms, ["scene"] = scenes[i % scenes.Length],
                 ["characters"] = new JsonArray([.. characters.Take(20).Select(c => JsonValue.Create(c))]),
-                ["voice_direction"] = Dialogue(i).Length == 0 ? "無配音" : $"旁白，{(Dialogue(i).EndsWith('！') || Dialogue(i).EndsWith('!') ? "語氣激動" : Dialogue(i).EndsWith('？') || Dialogue(i).EndsWith('?') ? "語帶疑問" : "語氣平穩")}，約 {Dialogue(i).Length * SpeechSecondsPerCharacter:0.#} 秒"
+                ["voice_direction"] = s.Dialogue.Length == 0 ? "無配音"
+                    : $"旁白，{s.Dialogue[^1] switch { '！' or '!' => "語氣激動", '？' or '?' => "語帶疑問", _ => "語氣平穩" }}，約 {s.Dialogue.Length * SpeechSecondsPerCharacter:0.#} 秒"
             })])
         }.ToJsonString();
     }
