@@ -102,7 +102,8 @@ public sealed class FilmPipeline(StudioStore store, GenerationService generation
                         case Render: return await RenderAsync(runId, request, token);
                     }
                 }
-                catch (OperationCanceledException) { return store.SetPipelineState(runId, "paused", stage, "已暫停。已完成的步驟都保留，可從這裡繼續。"); }
+                // A run cancelled in the meantime keeps its state; the outer catch returns it.
+                catch (OperationCanceledException) when (store.GetPipelineRun(runId).State == "running") { return store.SetPipelineState(runId, "paused", stage, "已暫停。已完成的步驟都保留，可從這裡繼續。"); }
                 catch (Exception error) { return Block(runId, stage, error); }
                 // Failures recorded per item do not throw, so they are collected after each stage,
                 // and the run stops before the next stage while any item has failed.
@@ -193,6 +194,8 @@ public sealed class FilmPipeline(StudioStore store, GenerationService generation
                 if ((step.Stage is ShotImages or ShotVideos or Voice) && result.AssetIds.Count > 0)
                     TrySelect(step.TargetId, result.AssetIds[^1], request.ProjectId);
             }
+            // A stop leaves the step as it was, still marked for a query.
+            catch (OperationCanceledException) { throw; }
             catch (Exception error)
             {
                 var code = ErrorCatalog.CodeOf(error);
@@ -497,7 +500,7 @@ public sealed class FilmPipeline(StudioStore store, GenerationService generation
         {
             var task = store.GetTask(taskId);
             if (task.State == "succeeded")
-                return ResultFromStep(working, step ?? new PipelineStep(runId, stage, targetId, "succeeded", taskId, Detail: label));
+                return ResultFromStep(working, (step ?? new PipelineStep(runId, stage, targetId, "succeeded", taskId, Detail: label)) with { TaskId = taskId });
             // A task already known to have failed is recorded as a failed step and not
             // resubmitted; the user decides whether to generate again.
             if (task.State == "failed")

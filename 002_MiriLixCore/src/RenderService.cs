@@ -81,10 +81,9 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         // Entries are rebuilt from the index, which matches the names NextSegment produced because
         // each name was taken from segments.Count just before the add.
         File.WriteAllLines(Path.Combine(work,"concat.txt"),segments.Select((_,i)=>$"file 'segment-{i:0000}.mp4'"));
-        // Subtitle times start at 2000 ms when an opening title is set, so this assumes the title
-        // card lasts two seconds. Shots without dialogue emit no cue but still advance the clock,
-        // keeping later cues aligned with their shots.
-        var srt=new StringBuilder();int pos=string.IsNullOrWhiteSpace(options.Title)?0:2000,n=1;foreach(var s in shots){if(!string.IsNullOrWhiteSpace(s.Dialogue))srt.AppendLine($"{n++}\n{Srt(pos)} --> {Srt(pos+s.DurationMs)}\n{s.Dialogue.Replace("\r","")}\n");pos+=s.DurationMs;}
+        // Subtitle times start after the opening title card when one is set. Shots without dialogue
+        // emit no cue but still advance the clock, keeping later cues aligned with their shots.
+        var srt=new StringBuilder();int pos=string.IsNullOrWhiteSpace(options.Title)?0:FilmPackaging.TitleDurationMs,n=1;foreach(var s in shots){if(!string.IsNullOrWhiteSpace(s.Dialogue))srt.AppendLine($"{n++}\n{Srt(pos)} --> {Srt(pos+s.DurationMs)}\n{s.Dialogue.Replace("\r","")}\n");pos+=s.DurationMs;}
         if(srt.Length>0)File.WriteAllText(Path.Combine(work,"movie.srt"),srt.ToString(),new UTF8Encoding(true));
         string movie=Path.Combine(work,"movie.mp4");
         var final=BaseArgs(); final.AddRange(["-f","concat","-safe","1","-i","concat.txt"]);
@@ -120,10 +119,12 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         if(OperatingSystem.IsWindows()){
             using var owned=MiriLix.Core.Engines.OwnedWindowsProcess.Start(_ffmpegPath,args.ToArray(),work,"MiriLix.Render."+task);
             var output=owned.Output.ReadToEndAsync();var error=owned.Error.ReadToEndAsync();
-            try{_store.RecordProcess(task,owned.Id,owned.Started);using var timeout=CancellationTokenSource.CreateLinkedTokenSource(token);timeout.CancelAfter(TimeSpan.FromMinutes(20));
+            using var timeout=CancellationTokenSource.CreateLinkedTokenSource(token);
+            try{_store.RecordProcess(task,owned.Id,owned.Started);timeout.CancelAfter(TimeSpan.FromMinutes(20));
                 while(!owned.HasExited){if(_store.IsCancellationRequested(task))throw new OperationCanceledException();await Task.Delay(150,timeout.Token);}await owned.WaitAsync(timeout.Token);await output;await error;if(owned.ExitCode!=0)throw new StudioException("ENGINE_FAILED",$"FFmpeg 執行失敗（代碼 {owned.ExitCode}）。");return;
             }catch(Exception ex){try{if(!owned.HasExited)await owned.StopAsync();}catch{throw new StudioException("PROCESS_STOP_UNKNOWN","未能確認 FFmpeg 程序樹停止，資源保持鎖定。");}
                 if(ex is InvalidOperationException)throw new StudioException("ENGINE_FAILED","本機 FFmpeg 未能回報執行狀態。請再試一次輸出；若持續發生，請到設定重新檢查影音元件。");
+                if(ex is OperationCanceledException&&timeout.IsCancellationRequested&&!token.IsCancellationRequested)throw new StudioException("RENDER_TIMEOUT","單次轉檔超過 20 分鐘，請縮短工作或检查硬體。");
                 throw;
             }
         }

@@ -66,6 +66,12 @@ public sealed class FilmTests
         var pipeline = host.Pipeline();
         var run = pipeline.Start(host.Film(FilmPipeline.StillStoryboard));
         await pipeline.ContinueAsync(run.Id);
+        // The studio stopped after the plan was sent but before its task id reached the step: continuing takes the task found by its key.
+        StudioStoreTests.Sql(host.Store.DatabasePath, "UPDATE pipeline_steps SET state='running',task_id=NULL WHERE run_id=$0 AND stage=$1", run.Id, FilmPipeline.Prepare);
+        host.Store.SetPipelineState(run.Id, "running", FilmPipeline.Prepare);
+        FilmPipeline.RecoverOrphanedRuns(host.Store);
+        Assert.Equal(("paused", FilmPipeline.Sheets), State(await pipeline.ContinueAsync(run.Id)));
+        Assert.Equal(1, host.Sent("POST", "/v1/responses"));
         var scene = Assert.Single(host.Store.ListSheetSubjects(host.ProjectId));
         var regenerated = await pipeline.RegenerateSheetAsync(run.Id, scene.RevisionId);
         Assert.NotEqual(scene.SheetAssetId, regenerated.SheetAssetId);

@@ -22,7 +22,7 @@ public sealed class StudioStoreTests : IDisposable
         ["-f", "lavfi", "-i", .. extension == "wav" ? ["sine=d=1"] : (string[])["color=c=red:s=16x16", "-frames:v", "1"]]);
 
     /// <summary>Runs SQL on a database file; the values are bound as $0, $1 and so on.</summary>
-    static void Sql(string database, string sql, params object[] values)
+    internal static void Sql(string database, string sql, params object[] values)
     {
         using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = database, Pooling = false }.ToString());
         db.Open();
@@ -159,6 +159,9 @@ public sealed class StudioStoreTests : IDisposable
         var episode = NewEpisode();
         var image = store.ImportAsset(episode.ProjectId, Media("png"));
         var (task, _) = Running(episode.ProjectId, "k");
+        var binned = store.CreateProject("回收區作品");
+        var binnedImage = store.ImportAsset(binned.Id, Media("png"));
+        store.ArchiveProject(binned.Id);
         var zip = Path.Combine(root, "backup.zip");
         store.CreateBackup(zip);
         var target = Path.Combine(root, "restored");
@@ -167,6 +170,9 @@ public sealed class StudioStoreTests : IDisposable
         restored.VerifyAsset(restored.ListAssets(episode.ProjectId).Single(a => a.Id == image.Id));
         Assert.Equal(episode.Id, restored.ListEpisodes(episode.ProjectId).Single().Id);
         Assert.Equal(("interrupted", "PROCESS_RECOVERY_REQUIRED"), (restored.GetTask(task).State, restored.GetTask(task).Error));
+        // A project in the recycle bin keeps its files too, so restoring it later finds them.
+        restored.RestoreProject(binned.Id);
+        restored.VerifyAsset(restored.ListAssets(binned.Id).Single(a => a.Id == binnedImage.Id));
         Throws("RESTORE_TARGET_EXISTS", () => StudioStore.RestoreBackup(zip, target));
     }
 
@@ -222,6 +228,10 @@ public sealed class StudioStoreTests : IDisposable
         var shot = store.ListShots(episode.Id).Single();
         Assert.Equal((sheet.Id, voice.Id), (shot.CharacterRevisionIds!.Single(), shot.VoiceProfileId));
         Throws("STALE_REFERENCE", () => store.AttachReferenceSheet(second.Id, photo.Id));
+        // An expiry given in a zone ahead of UTC ends at its instant, not hours later.
+        var brief = store.AddConsent("乙", "肖像", photo.Id, DateTimeOffset.UtcNow.AddSeconds(1).ToOffset(TimeSpan.FromHours(8)));
+        Thread.Sleep(1500);
+        Throws("CONSENT_REQUIRED", () => store.SaveReference(episode.ProjectId, "character", "乙", "描述", [photo.Id], consentId: brief.Id));
     }
 
     [Fact]

@@ -188,8 +188,9 @@ public sealed partial class BootstrapService{
   // A complete partial file whose hash matches is reused without touching the network.
   if(offset==p.Bytes&&await VerifyFileAsync(path,p.Bytes,p.Sha256,ct))return;
   // Without a stored ETag there is nothing to send in If-Range, so the partial file is restarted
-  // from zero. The same applies if the partial file is longer than the expected size.
-  if(offset>p.Bytes||string.IsNullOrWhiteSpace(storedEtag))offset=0;
+  // from zero. The same applies if the partial file is not shorter than the expected size, since
+  // a full one that got here failed its hash.
+  if(offset>=p.Bytes||string.IsNullOrWhiteSpace(storedEtag))offset=0;
   using var response=await GetDownloadResponseAsync(new(p.Url),offset,storedEtag,ct);response.EnsureSuccessStatusCode();
   // Appending is allowed only when the server answers 206, the range starts at exactly our offset,
   // and the strong ETag is unchanged. Otherwise the bytes on disk may belong to a different file
@@ -239,7 +240,7 @@ public sealed partial class BootstrapService{
  /// </summary>
  public static async Task<bool> VerifyFileAsync(string path,long bytes,string hash,CancellationToken ct=default){if(!File.Exists(path)||new FileInfo(path).Length!=bytes||(File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)return false;await using var stream=File.OpenRead(path);string actual=Convert.ToHexString(await SHA256.HashDataAsync(stream,ct));return actual.Equals(hash,StringComparison.OrdinalIgnoreCase);}
  public async Task<IReadOnlyList<VerifiedEngineProfile>> GetVerifiedEngineProfilesAsync(CancellationToken token=default){
-  PackageCatalog catalog;try{catalog=await LoadCatalogAsync(token);}catch(Exception ex) when(ex is IOException or CryptographicException or JsonException){return Array.Empty<VerifiedEngineProfile>();}
+  PackageCatalog catalog;try{catalog=await LoadCatalogAsync(token);}catch(Exception ex) when(ex is IOException or CryptographicException or JsonException or InvalidDataException){return Array.Empty<VerifiedEngineProfile>();}
   // Each package directory is verified at most once per call. Profiles that share a package reuse
   // the same task.
   var verified=new Dictionary<string,Task<bool>>();Task<bool> Verified(BootstrapPackage package)=>verified.TryGetValue(package.Id,out var task)?task:verified[package.Id]=VerifyDirectoryAsync(package,PackagePath(package),token);

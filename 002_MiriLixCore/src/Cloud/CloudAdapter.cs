@@ -387,9 +387,11 @@ internal sealed class CloudAdapter
     private static void AddImage(
         MultipartFormDataContent form, Asset asset, string field)
     {
-        // The stream is owned by the multipart content, which the caller's form disposes.
+        // The type is checked before the file is opened. The stream is owned by the multipart
+        // content, which the caller's form disposes.
+        var mime = Mime(asset.Path);
         var content = new StreamContent(File.OpenRead(asset.Path));
-        content.Headers.ContentType = new(Mime(asset.Path));
+        content.Headers.ContentType = new(mime);
         form.Add(content, field, "input" + Path.GetExtension(asset.Path));
     }
 

@@ -81,7 +81,7 @@ public static class ShotImageBatch
                 continue;
             }
 
-            progress?.Report($"正在生成鏡 {item.Shot.Number}（{generated + 1}/{ready.Length}）…");
+            progress?.Report($"正在生成鏡 {item.Shot.Number}（{Array.IndexOf(ready, item) + 1}/{ready.Length}）…");
             try
             {
                 var request = item.Request!;
