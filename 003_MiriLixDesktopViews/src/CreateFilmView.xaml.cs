@@ -135,7 +135,11 @@ public partial class CreateFilmView : UserControl
                 // more is imported and the next throws; files imported earlier in the same batch
                 // stay in the list.
                 if (model.Materials.Count >= 6)
+                {
+                    // The list is full, so the drop hint is hidden before the rest is refused.
+                    DropHint.Visibility = Visibility.Collapsed;
                     throw new StudioException("INPUT_INVALID", $"一次自動準備最多帶入 {6} 張參考圖。其餘圖片可在角色定妝步驟指定。");
+                }
                 // Paths that no longer exist are skipped silently instead of failing the whole
                 // batch.
                 if (!File.Exists(path)) continue;

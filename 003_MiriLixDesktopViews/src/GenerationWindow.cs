@@ -208,7 +208,8 @@ internal sealed class GenerationWindow : Window {
                     : "完成後會顯示預覽。沒問題請核可並選用到本鏡頭；現有素材不會覆寫。";
             generate.IsEnabled = true;
         } catch (Exception exception) {
-            status.Text = "方案無法使用：" + exception.Message;
+            // A failure of a load that a newer profile choice has replaced is dropped.
+            if (version == formVersion) status.Text = "方案無法使用：" + exception.Message;
         }
     }
 
@@ -329,16 +330,9 @@ internal sealed class GenerationWindow : Window {
                     host.Store.ImportStoryboard(episode.Id, await File.ReadAllTextAsync(result.StoryboardPath, source.Token));
                 }
                 if (result.StoryboardPath is null) {
+                    // The created assets are previewed; with a shot, the last one is approved and
+                    // selected only when the user accepts it.
                     CreatedAssetIds = result.AssetIds.ToArray();
-                    if (shot is not null && result.AssetIds.Count > 0) {
-                        // With a shot, the last created asset is assigned and the window closes
-                        // without showing a preview. Only shot-less runs, or runs that produced no
-                        // assets, reach ShowCreated.
-                        host.Store.AssignAssetToShot(shot.Id, result.AssetIds[^1]);
-                        AppliedSelection = true;
-                        Close();
-                        return;
-                    }
                     ShowCreated(result.AssetIds);
                 } else status.Text = "分鏡任務已完成，原有鏡頭保留。可關閉視窗。";
             } catch (Exception exception) {

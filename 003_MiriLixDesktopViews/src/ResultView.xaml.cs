@@ -160,15 +160,14 @@ public partial class ResultView : UserControl
         }
         await host.RunAsync(() =>
         {
-            // File.Copy without overwrite throws if the target already exists; RunAsync is given
-            // the exception to handle.
-            File.Copy(source, picker.FileName);
+            // The dialog asks before an existing file is replaced, so the copy may overwrite it.
+            File.Copy(source, picker.FileName, true);
             var srt = Path.ChangeExtension(source, ".srt");
             if (File.Exists(srt))
             {
                 // The subtitle copy takes the new video's name, so the pair stays together; a
                 // missing .srt is skipped.
-                File.Copy(srt, Path.ChangeExtension(picker.FileName, ".srt"));
+                File.Copy(srt, Path.ChangeExtension(picker.FileName, ".srt"), true);
             }
             return Task.CompletedTask;
         }, "已另存一份；原檔保留。");

@@ -121,7 +121,8 @@ public partial class SetupView : UserControl
         ConfigureButton.Style = (Style)FindResource(plan.Count == 0 ? "Primary" : typeof(Button));
         EnterStudioButton.Style = (Style)FindResource(CanStartCreating ? "Primary" : typeof(Button));
         EnterStudioButton.Content = CanStartCreating ? "開始製作影片" : "先寫故事";
-        ProgressText.Text = CanStartCreating ? "寫下故事、選好長度，其餘由軟體完成。" : plan.Count > 0 ? "閱讀來源與授權後，勾選同意並安裝。" : "完成上方設定，或先寫故事。";
+        // As in ShowPlan, the last install's failure or stop message stays while items are pending.
+        if (plan.Count == 0 || (!ProgressText.Text.StartsWith("安裝未完成") && !ProgressText.Text.StartsWith("已停止"))) ProgressText.Text = CanStartCreating ? "寫下故事、選好長度，其餘由軟體完成。" : plan.Count > 0 ? "閱讀來源與授權後，勾選同意並安裝。" : "完成上方設定，或先寫故事。";
         host.SetEnvironment(CanStartCreating ? "創作設定已完成" : "尚有設定待完成");
         if (cloud) Summary.Text = "雲端模式只準備基本影音工具與字型；下列 GPU／模型診斷不阻擋雲端。儲存 key 不等於已完成生成驗收。";
     }

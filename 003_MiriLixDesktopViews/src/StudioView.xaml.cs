@@ -249,15 +249,15 @@ public partial class StudioView : UserControl {
     private Task SetApproval(bool approved) => host.RunAsync(() => { if (Asset is null) throw new InvalidOperationException("請先選擇素材。"); host.Store.ApproveAsset(Asset.Id, approved); RefreshAssets(); return Task.CompletedTask; }, null);
     /// <summary>
     /// The asset kind must match the chosen stage tag. Selecting an asset also approves it, and the
-    /// editor is reloaded so its selection summary updates.
+    /// editor is reloaded so its selection summary updates, so unsaved shot edits are confirmed first.
     /// </summary>
-    private async void SelectAsset(object sender, RoutedEventArgs e) => await host.RunAsync(() => { if (Asset is null || SelectionShot.SelectedItem is not Shot shot) throw new InvalidOperationException("請選擇素材和鏡頭。"); if (Asset.Kind != ((ComboBoxItem)Stage.SelectedItem).Tag!.ToString()) throw new InvalidOperationException("素材類型與選用用途不同，請選擇正確的圖片、影片或配音。"); host.Store.ApproveAsset(Asset.Id, true); host.Store.SelectAsset(shot.Id, ((ComboBoxItem)Stage.SelectedItem).Tag!.ToString()!, Asset.Id); RefreshAssets(); LoadShot(); host.Notice("已核可並選用素材；回到製作總覽可繼續下一個鏡頭。"); return Task.CompletedTask; }, null);
+    private async void SelectAsset(object sender, RoutedEventArgs e) => await host.RunAsync(() => { if (Asset is null || SelectionShot.SelectedItem is not Shot shot) throw new InvalidOperationException("請選擇素材和鏡頭。"); if (Asset.Kind != ((ComboBoxItem)Stage.SelectedItem).Tag!.ToString()) throw new InvalidOperationException("素材類型與選用用途不同，請選擇正確的圖片、影片或配音。"); if (!CanChangeShot()) return Task.CompletedTask; host.Store.ApproveAsset(Asset.Id, true); host.Store.SelectAsset(shot.Id, ((ComboBoxItem)Stage.SelectedItem).Tag!.ToString()!, Asset.Id); RefreshAssets(); LoadShot(); host.Notice("已核可並選用素材；回到製作總覽可繼續下一個鏡頭。"); return Task.CompletedTask; }, null);
     private async void ExportAsset(object sender, RoutedEventArgs e) {
         // The asset is verified before the dialog opens, and a failed check is shown as an action's
-        // error. The copy is told not to overwrite, so an existing target file makes the export fail.
+        // error. The dialog asks before an existing file is replaced, so the copy may overwrite it.
         if (Asset is null) return; var verified = false; await host.RunAsync(() => { host.Store.VerifyAsset(Asset); verified = true; return Task.CompletedTask; });
         if (!verified) return; var source = Asset.Path; var picker = new SaveFileDialog { FileName = Path.GetFileName(source) };
-        if (picker.ShowDialog(host) != true) return; await host.RunAsync(() => { File.Copy(source, picker.FileName, false); return Task.CompletedTask; }, "素材已匯出。");
+        if (picker.ShowDialog(host) != true) return; await host.RunAsync(() => { File.Copy(source, picker.FileName, true); return Task.CompletedTask; }, "素材已匯出。");
     }
     /// <summary>
     /// The stage picker follows the asset kind: image → 0, video → 1, anything else → 2 (audio).
