@@ -26,6 +26,8 @@ public partial class SetupView : UserControl
     private bool scanning;
     private bool gpuDetected;
     public bool IsInstalling => !installation.IsCompleted;
+    /// <summary>A failure or stop message from the last install stays while items are still pending.</summary>
+    private bool KeepsInstallMessage => plan.Count > 0 && (ProgressText.Text.StartsWith("安裝未完成") || ProgressText.Text.StartsWith("已停止"));
 
     public SetupView(MainWindow host, string directory)
     {
@@ -87,7 +89,7 @@ public partial class SetupView : UserControl
         EnterStudioButton.Content = plan.Count > 0 ? "先進入一句話成片" : "開始製作影片";
         // A failure or stop message from the last install is kept while items are still pending.
         // It is replaced only when nothing is left to install.
-        if (plan.Count == 0 || (!ProgressText.Text.StartsWith("安裝未完成") && !ProgressText.Text.StartsWith("已停止"))) ProgressText.Text = plan.Count > 0 ? "請閱讀來源與授權，勾選同意後安裝；也可以先寫故事。" : "下一步：在「一句話成片」寫下故事、選好長度，就能開始製作。";
+        if (!KeepsInstallMessage) ProgressText.Text = plan.Count > 0 ? "請閱讀來源與授權，勾選同意後安裝；也可以先寫故事。" : "下一步：在「一句話成片」寫下故事、選好長度，就能開始製作。";
         InstallButton.Content = plan.Count == 0 ? "沒有待安裝項目" : offlineBundle is null ? "下載並安裝所列項目" : "安裝離線材料";
         UpdateInstallButton();
     }
@@ -121,8 +123,7 @@ public partial class SetupView : UserControl
         ConfigureButton.Style = (Style)FindResource(plan.Count == 0 ? "Primary" : typeof(Button));
         EnterStudioButton.Style = (Style)FindResource(CanStartCreating ? "Primary" : typeof(Button));
         EnterStudioButton.Content = CanStartCreating ? "開始製作影片" : "先寫故事";
-        // As in ShowPlan, the last install's failure or stop message stays while items are pending.
-        if (plan.Count == 0 || (!ProgressText.Text.StartsWith("安裝未完成") && !ProgressText.Text.StartsWith("已停止"))) ProgressText.Text = CanStartCreating ? "寫下故事、選好長度，其餘由軟體完成。" : plan.Count > 0 ? "閱讀來源與授權後，勾選同意並安裝。" : "完成上方設定，或先寫故事。";
+        if (!KeepsInstallMessage) ProgressText.Text = CanStartCreating ? "寫下故事、選好長度，其餘由軟體完成。" : plan.Count > 0 ? "閱讀來源與授權後，勾選同意並安裝。" : "完成上方設定，或先寫故事。";
         host.SetEnvironment(CanStartCreating ? "創作設定已完成" : "尚有設定待完成");
         if (cloud) Summary.Text = "雲端模式只準備基本影音工具與字型；下列 GPU／模型診斷不阻擋雲端。儲存 key 不等於已完成生成驗收。";
     }
