@@ -51,7 +51,7 @@ public partial class App : System.Windows.Application
             foreach (var item in shortcuts) if (File.Exists(item)) File.Delete(item);
             return;
         }
-        string appIcon = Path.Combine(InstallRoot, "app", "MiriLixStudio.exe");
+        string appExecutable = Path.Combine(InstallRoot, "app", "MiriLixStudio.exe");
         using var key = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MiriLixStudio")!;
         key.SetValue("DisplayName", "MiriLix Studio 原生預覽版");
         key.SetValue("DisplayVersion", ProductVersion); key.SetValue("Publisher", "MiriLix Studio");
@@ -59,7 +59,7 @@ public partial class App : System.Windows.Application
         // The path is quoted because it may contain spaces. "--uninstall" opens the setup window
         // in uninstall mode.
         key.SetValue("UninstallString", $"\"{Path.Combine(InstallRoot, "uninstall.exe")}\" --uninstall");
-        key.SetValue("NoModify", 1); key.SetValue("NoRepair", 1); key.SetValue("DisplayIcon", $"\"{appIcon}\",0");
+        key.SetValue("NoModify", 1); key.SetValue("NoRepair", 1); key.SetValue("DisplayIcon", $"\"{appExecutable}\",0");
         // Both COM objects are released in finally blocks, so a failed Save does not leak them.
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Windows 捷徑服務不可用。"))!;
         try
@@ -71,10 +71,10 @@ public partial class App : System.Windows.Application
                 dynamic shortcut = shell.CreateShortcut(item);
                 try
                 {
-                    shortcut.TargetPath = appIcon;
+                    shortcut.TargetPath = appExecutable;
                     shortcut.WorkingDirectory = Path.Combine(InstallRoot, "app");
                     shortcut.Description = "MiriLix Studio 原生 Windows 工作室";
-                    shortcut.IconLocation = appIcon + ",0"; shortcut.Save();
+                    shortcut.IconLocation = appExecutable + ",0"; shortcut.Save();
                 }
                 finally { Marshal.FinalReleaseComObject(shortcut); }
             }

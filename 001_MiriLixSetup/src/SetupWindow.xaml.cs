@@ -70,7 +70,7 @@ public partial class SetupWindow : System.Windows.Window
             // WaitOne(0) never blocks. An abandoned mutex still passes ownership to this thread,
             // so it counts as owned.
             try { ownsGuard = desktopGuard.WaitOne(0); } catch (AbandonedMutexException) { ownsGuard = true; }
-            if (!ownsGuard) throw new InvalidOperationException($"請先關閉工作室或另一個安裝程式，再更新。");
+            if (!ownsGuard) throw new InvalidOperationException("請先關閉工作室或另一個安裝程式，再更新。");
             EnsureClosed();
             var assembly = Assembly.GetExecutingAssembly();
             using var metadata = assembly.GetManifestResourceStream("MiriLix.Payload.json")
@@ -133,7 +133,7 @@ public partial class SetupWindow : System.Windows.Window
             Directory.CreateDirectory(helperDir);
             string helper = Path.Combine(helperDir, "uninstall.exe");
             File.Copy(Environment.ProcessPath!, helper);
-            var process = Process.Start(new ProcessStartInfo(helper) { UseShellExecute = false, ArgumentList = { "--remove", Environment.ProcessId.ToString() } });
+            Process.Start(new ProcessStartInfo(helper) { UseShellExecute = false, ArgumentList = { "--remove", Environment.ProcessId.ToString() } });
             Close();
         }
         catch (Exception error) { status.Text = "移除未完成：" + error.Message; }
