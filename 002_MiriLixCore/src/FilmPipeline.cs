@@ -38,7 +38,7 @@ public sealed class FilmPipeline(StudioStore store, GenerationService generation
         if (request.Route is not (AiFull or StillStoryboard)) throw new StudioException("INPUT_INVALID", "請選擇完整 AI 影片或靜圖故事板。");
         if (request.TargetDurationMs != 0)
         {
-            if (request.TargetDurationMs is < 5000 or > 1800000)
+            if (request.TargetDurationMs is < CreativePreparation.MinTargetDurationMs or > CreativePreparation.MaxTargetDurationMs)
                 throw new StudioException("INPUT_INVALID", "目標影片長度需介於 5 到 1800 秒，且包含片頭片尾。");
             // Called only for validation: it throws when the packaging leaves no room for content
             // within the target length.

@@ -18,16 +18,16 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         var inputs=shots.Select(shot=>{
           // Only selections made for the shot's current revision count. A video pick wins over an
           // image pick.
-          var selections=_store.ListSelections(shot.Id).Where(x=>x.RevisionId==shot.RevisionId).ToList(); var video=selections.FirstOrDefault(x=>x.Stage=="video") ?? selections.FirstOrDefault(x=>x.Stage=="image"); if(video==null)throw new StudioException("SELECTION_REQUIRED",$"鏡頭 {shot.Number} 尚未為目前版本選用畫面。");
-          var a=assets[video.AssetId]; _store.VerifyAsset(a); var info=_store.ProbeMedia(a.Path);
+          var selections=_store.ListSelections(shot.Id).Where(x=>x.RevisionId==shot.RevisionId).ToList(); var visualSelection=selections.FirstOrDefault(x=>x.Stage=="video") ?? selections.FirstOrDefault(x=>x.Stage=="image"); if(visualSelection==null)throw new StudioException("SELECTION_REQUIRED",$"鏡頭 {shot.Number} 尚未為目前版本選用畫面。");
+          var visual=assets[visualSelection.AssetId]; _store.VerifyAsset(visual); var info=_store.ProbeMedia(visual.Path);
           // A clip may be up to 50 ms shorter than the shot before it is rejected, allowing for
           // container rounding. Still images have no length limit because they are looped.
-          if(a.Kind=="video" && info.DurationSeconds+0.05<shot.DurationMs/1000.0)throw new StudioException("VIDEO_TOO_SHORT",$"鏡頭 {shot.Number} 影片短於分鏡時長，請縮短鏡頭或更換素材。");
+          if(visual.Kind=="video" && info.DurationSeconds+0.05<shot.DurationMs/1000.0)throw new StudioException("VIDEO_TOO_SHORT",$"鏡頭 {shot.Number} 影片短於分鏡時長，請縮短鏡頭或更換素材。");
           var audioSel=selections.FirstOrDefault(x=>x.Stage=="audio"); var audio=audioSel==null?null:assets[audioSel.AssetId];
           // Voice longer than the shot by more than 50 ms is refused, since -t would cut the line
           // off.
           if(audio!=null){_store.VerifyAsset(audio); if(_store.ProbeMedia(audio.Path).DurationSeconds>shot.DurationMs/1000.0+0.05)throw new StudioException("AUDIO_TOO_LONG",$"鏡頭 {shot.Number} 配音超過鏡頭長度，請先調整時長，避免截掉台詞。");}
-          return new{Shot=shot,Visual=a,Info=info,Audio=audio};
+          return new{Shot=shot,Visual=visual,Info=info,Audio=audio};
         }).ToList();
         string dimensions=_store.GetProjectSettings(project.Id).Aspect switch{"16:9"=>"1280:720","1:1"=>"1080:1080",_=>"720:1280"};
         // The font is checked before the task is created, so a missing font leaves no queued task.
@@ -47,10 +47,10 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         }
         // On Windows a machine-wide lease is held; elsewhere an exclusive lock on a fixed temp
         // file does the same job, and a second renderer fails to open it.
-        using var processLock=OperatingSystem.IsWindows()?MiriLix.Core.Engines.MachineGpuLease.Acquire():null; using var testLock=OperatingSystem.IsWindows()?null:new FileStream(Path.Combine(Path.GetTempPath(),"mirilix-render-test.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+        using var gpuLease=OperatingSystem.IsWindows()?MiriLix.Core.Engines.MachineGpuLease.Acquire():null; using var testLock=OperatingSystem.IsWindows()?null:new FileStream(Path.Combine(Path.GetTempPath(),"mirilix-render-test.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
         long generation=_store.AcquireGpu(task);
         var attempt=_store.BeginAttempt(task,generation,"ffmpeg",snapshot);
-        if(OperatingSystem.IsWindows())processLock!.Record(new MiriLix.Core.Engines.GpuOwner(_store.DataDirectory,task,attempt.Id,"MiriLix.Render."+task));
+        if(OperatingSystem.IsWindows())gpuLease!.Record(new MiriLix.Core.Engines.GpuOwner(_store.DataDirectory,task,attempt.Id,"MiriLix.Render."+task));
         _store.RecordReceipt(attempt.Id,task,JsonSerializer.Serialize(new{task,work}));
         try{
         var segments=new List<string>();
@@ -98,12 +98,12 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         if(Math.Abs(qc.DurationSeconds-expectedMs/1000.0)>0.3)throw new StudioException("RENDER_DURATION_MISMATCH","輸出時長與分鏡加片頭尾不符，未交付成片。");
         // This check runs only when a target length is given, using the range from
         // CreativePreparation.Bounds; the message describes it as ±15%.
-        if(expectedDurationMs>0){var(lower,upper)=CreativePreparation.Bounds(expectedDurationMs);if(qc.DurationSeconds*1000<lower||qc.DurationSeconds*1000>upper)throw new StudioException("RENDER_DURATION_MISMATCH",$"成片 {qc.DurationSeconds:0.###} 秒，不在你設定的 {expectedDurationMs/1000.0:0.#} 秒 ±{0.15:P0} 範圍內，未交付成片。");}
+        if(expectedDurationMs>0){var(lower,upper)=CreativePreparation.Bounds(expectedDurationMs);if(qc.DurationSeconds*1000<lower||qc.DurationSeconds*1000>upper)throw new StudioException("RENDER_DURATION_MISMATCH",$"成片 {qc.DurationSeconds:0.###} 秒，不在你設定的 {expectedDurationMs/1000.0:0.#} 秒 ±{CreativePreparation.DurationTolerance:P0} 範圍內，未交付成片。");}
         if(_store.IsCancellationRequested(task))throw new OperationCanceledException();
         File.Copy(movie,outputPath,false);
-        if(srt.Length>0){string altOut=Path.ChangeExtension(outputPath,".srt");File.Copy(Path.Combine(work,"movie.srt"),altOut,false);}
-        var output=_store.ImportGeneratedAsset(project.Id,movie,task);_store.CompleteAttemptAfterConfirmedStop(attempt.Id,true,[output.Id],JsonSerializer.Serialize(new{processesExited=true,outputQc=true}));processLock?.ConfirmStopped();return outputPath;
-        }catch(OperationCanceledException){if(!_store.IsCancellationRequested(task))_store.RequestCancel(task);_store.CompleteAttemptAfterConfirmedStop(attempt.Id,false,[],JsonSerializer.Serialize(new{processesExited=true,cancelled=true}));processLock?.ConfirmStopped();throw;}catch(Exception ex){if(ex is StudioException {Code:"PROCESS_STOP_UNKNOWN"})_store.MarkSubmissionUnknown(attempt.Id);else{_store.CompleteAttemptAfterConfirmedStop(attempt.Id,false,[],JsonSerializer.Serialize(new{processesExited=true,code=ex is StudioException studioError?studioError.Code:"RENDER_FAILED"}));processLock?.ConfirmStopped();}throw;}
+        if(srt.Length>0){string subtitlePath=Path.ChangeExtension(outputPath,".srt");File.Copy(Path.Combine(work,"movie.srt"),subtitlePath,false);}
+        var output=_store.ImportGeneratedAsset(project.Id,movie,task);_store.CompleteAttemptAfterConfirmedStop(attempt.Id,true,[output.Id],JsonSerializer.Serialize(new{processesExited=true,outputQc=true}));gpuLease?.ConfirmStopped();return outputPath;
+        }catch(OperationCanceledException){if(!_store.IsCancellationRequested(task))_store.RequestCancel(task);_store.CompleteAttemptAfterConfirmedStop(attempt.Id,false,[],JsonSerializer.Serialize(new{processesExited=true,cancelled=true}));gpuLease?.ConfirmStopped();throw;}catch(Exception ex){if(ex is StudioException {Code:"PROCESS_STOP_UNKNOWN"})_store.MarkSubmissionUnknown(attempt.Id);else{_store.CompleteAttemptAfterConfirmedStop(attempt.Id,false,[],JsonSerializer.Serialize(new{processesExited=true,code=ex is StudioException studioError?studioError.Code:"RENDER_FAILED"}));gpuLease?.ConfirmStopped();}throw;}
     }
     /// <summary>
     /// -n makes the encoder refuse to overwrite, so a reused segment name fails instead of silently
@@ -113,7 +113,7 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
 
     private async Task Run(string task,IEnumerable<string> args,string work,CancellationToken token)
     {
-        using Process? process=new();
+        using Process process=new();
         process.StartInfo=new ProcessStartInfo(_ffmpegPath){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=work,RedirectStandardError=true,RedirectStandardOutput=true};
         foreach(var value in args)process.StartInfo.ArgumentList.Add(value);
         if(OperatingSystem.IsWindows()){
@@ -130,7 +130,7 @@ public sealed class RenderService(StudioStore store, string ffmpegPath)
         }
         // The Windows branch always returns or throws, so this plain Process path runs only on
         // other systems. Both output streams are drained so the child cannot block on a full pipe.
-        var start=process.Start();var err=process.StandardError.ReadToEndAsync();var outp=process.StandardOutput.ReadToEndAsync();
+        process.Start();var err=process.StandardError.ReadToEndAsync();var outp=process.StandardOutput.ReadToEndAsync();
         try{_store.RecordProcess(task,process.Id,process.StartTime);var stopwatch=Stopwatch.StartNew();
             while(!process.HasExited){if(stopwatch.Elapsed>TimeSpan.FromMinutes(20))throw new StudioException("RENDER_TIMEOUT","單次轉檔超過 20 分鐘，請縮短工作或检查硬體。");if(token.IsCancellationRequested||_store.IsCancellationRequested(task))throw new OperationCanceledException(token);await Task.Delay(150,token);}await process.WaitForExitAsync(CancellationToken.None);await outp;await err;
             if(process.ExitCode!=0)throw new StudioException("ENGINE_FAILED",$"FFmpeg 執行失敗（代碼 {process.ExitCode}）。");

@@ -92,7 +92,7 @@ public sealed partial class StudioStore{
  /// was ever selected for the shot. When kind is given it filters both the asset kind and the
  /// selection stage.
  /// </summary>
- public IReadOnlyList<Asset> ListShotAssets(string shotId,string? kind=null)=>Read(db=>Rows(db,"SELECT a.id,a.project_id,a.kind,a.relative_path,a.sha256,a.bytes,coalesce((SELECT approved FROM approvals WHERE asset_id=a.id ORDER BY seq DESC LIMIT 1),0),a.origin,a.task_id FROM assets a WHERE ($1 IS NULL OR a.kind=$1) AND (a.task_id IN (SELECT id FROM generation_tasks WHERE json_extract(input_json,'$.ShotId')=$0) OR a.id IN (SELECT asset_id FROM selection_events WHERE shot_id=$0 AND ($1 IS NULL OR stage=$1))) ORDER BY a.rowid DESC",r=>new Asset(r.GetString(0),r.GetString(1),r.GetString(2),ManagedAssetPath(r.GetString(3)),r.GetString(4),r.GetInt64(5),r.GetInt32(6)==1,r.GetString(7),r.IsDBNull(8)?null:r.GetString(8)),shotId,(object?)kind).ToList()).Where(a=>Read(db=>Scalar<string>(db,"SELECT state FROM asset_retirements WHERE asset_id=$0 ORDER BY seq DESC LIMIT 1",a.Id))is not("archived"or"deleted")).ToList();
+ public IReadOnlyList<Asset> ListShotAssets(string shotId,string? kind=null)=>Read(db=>Rows(db,"SELECT a.id,a.project_id,a.kind,a.relative_path,a.sha256,a.bytes,coalesce((SELECT approved FROM approvals WHERE asset_id=a.id ORDER BY seq DESC LIMIT 1),0),a.origin,a.task_id FROM assets a WHERE ($1 IS NULL OR a.kind=$1) AND (a.task_id IN (SELECT id FROM generation_tasks WHERE json_extract(input_json,'$.ShotId')=$0) OR a.id IN (SELECT asset_id FROM selection_events WHERE shot_id=$0 AND ($1 IS NULL OR stage=$1))) ORDER BY a.rowid DESC",r=>new Asset(r.GetString(0),r.GetString(1),r.GetString(2),ManagedAssetPath(r.GetString(3)),r.GetString(4),r.GetInt64(5),r.GetInt32(6)==1,r.GetString(7),r.IsDBNull(8)?null:r.GetString(8)),shotId,kind).ToList()).Where(a=>Read(db=>Scalar<string>(db,"SELECT state FROM asset_retirements WHERE asset_id=$0 ORDER BY seq DESC LIMIT 1",a.Id))is not("archived"or"deleted")).ToList();
  /// <summary>
  /// Approval runs first because SelectAsset only accepts assets whose latest approval is 1. The two
  /// steps run in separate transactions.
@@ -140,10 +140,10 @@ public sealed partial class StudioStore{
    // the live source file. Deleted assets are skipped because their files no longer exist. The
    // others must still pass the hash check, or the whole backup fails. Archived projects count
    // too, since their rows are kept.
-   foreach(var project in projects)foreach(var asset in copy.ListAllAssets(project.Id)){if(copy.Read(db=>Scalar<string>(db,"SELECT state FROM asset_retirements WHERE asset_id=$0 ORDER BY seq DESC LIMIT 1",asset.Id))!="deleted"){var backupPath=Path.Combine(DataDirectory,Path.GetRelativePath(stage,asset.Path));var backupAsset=asset with{Path=backupPath};VerifyAsset(backupAsset);Directory.CreateDirectory(Path.GetDirectoryName(asset.Path)!);File.Copy(backupAsset.Path,asset.Path);}}
+   foreach(var project in projects)foreach(var asset in copy.ListAllAssets(project.Id)){if(copy.Read(db=>Scalar<string>(db,"SELECT state FROM asset_retirements WHERE asset_id=$0 ORDER BY seq DESC LIMIT 1",asset.Id))!="deleted"){var livePath=Path.Combine(DataDirectory,Path.GetRelativePath(stage,asset.Path));var liveAsset=asset with{Path=livePath};VerifyAsset(liveAsset);Directory.CreateDirectory(Path.GetDirectoryName(asset.Path)!);File.Copy(liveAsset.Path,asset.Path);}}
    // LoRA files are hash-checked the same way and copied into the same relative place inside
    // stage.
-   foreach(var project in projects)foreach(var lora in copy.ListLoras(project.Id)){var p=Path.Combine(DataDirectory,Path.GetRelativePath(stage,lora.Path));if(!File.Exists(p)||HashFile(p)!=lora.Sha256)throw new StudioException("LORA_HASH_MISMATCH","LoRA 已遺失或變更。");Directory.CreateDirectory(Path.GetDirectoryName(lora.Path)!);File.Copy(p,lora.Path);}
+   foreach(var project in projects)foreach(var lora in copy.ListLoras(project.Id)){var livePath=Path.Combine(DataDirectory,Path.GetRelativePath(stage,lora.Path));if(!File.Exists(livePath)||HashFile(livePath)!=lora.Sha256)throw new StudioException("LORA_HASH_MISMATCH","LoRA 已遺失或變更。");Directory.CreateDirectory(Path.GetDirectoryName(lora.Path)!);File.Copy(livePath,lora.Path);}
    // Only a fixed list of cloud result files is copied, and a reparse point is refused, so a link
    // cannot pull in data from outside the task's folder.
    foreach(var project in projects)foreach(var task in copy.ListTasks(project.Id)){var dir=Path.Combine(DataDirectory,"cloud-attempts",task.Id);if(!Directory.Exists(dir))continue;foreach(var name in new[]{"response.json","result.json","result.png","result.jpg","result.webp","result.wav","result.mp3","result.mp4"}){var source=Path.Combine(dir,name);if(File.Exists(source)){if((File.GetAttributes(source)&FileAttributes.ReparsePoint)!=0)throw new StudioException("BACKUP_INVALID","雲端恢復檔案不可為連結。");var target=Path.Combine(stage,"cloud-attempts",task.Id,name);Directory.CreateDirectory(Path.GetDirectoryName(target)!);File.Copy(source,target);}}}
@@ -391,7 +391,7 @@ public sealed partial class StudioStore{
   if(kind!="image"&&(!double.IsFinite(duration)||duration<=0||duration>86400))throw new StudioException("OUTPUT_INVALID","媒體時長無效。");
   return new MediaInfo(kind,width,height,duration,hasAudio);}
  public GenerationRequest AttachPlanMaterials(GenerationRequest request,IReadOnlyList<PlanMaterial> materials)
- {if(materials.Count==0)return request;if(materials.Count>6)throw new StudioException("INPUT_INVALID","自動準備最多帶入 6 張參考圖。其餘圖片可在角色定妝步驟逐一指定。");
+ {if(materials.Count==0)return request;if(materials.Count>PlanMaterials.Max)throw new StudioException("INPUT_INVALID","自動準備最多帶入 6 張參考圖。其餘圖片可在角色定妝步驟逐一指定。");
   if(materials.Select(m=>m.Purpose+"|"+m.Name).Distinct(StringComparer.Ordinal).Count()!=materials.Count)throw new StudioException("INPUT_INVALID","同一個角色或場景只能帶一張參考圖。");
   // Round-trips the legend so a name it cannot encode fails before anything is approved.
   PlanMaterials.ParseLegend(PlanMaterials.Legend(materials));

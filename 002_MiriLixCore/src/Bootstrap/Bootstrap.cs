@@ -30,7 +30,7 @@ public sealed class ApplicationInstaller
         var journal = Path.Combine(root, "setup-journal.json");
         // Runs after taking the lock and before anything is staged, so an install interrupted
         // between the two moves gets its old version back first.
-        Recover(current, stage, previous);
+        Recover(current, previous);
         if (!await BootstrapService.VerifyFileAsync(archive, payload.Bytes, payload.Sha256, ct)) throw new InvalidDataException("APPLICATION_PAYLOAD_HASH_INVALID");
         if (new DriveInfo(Path.GetPathRoot(root)!).AvailableFreeSpace < payload.InstalledBytes) throw new IOException("DISK_FULL");
         if (Directory.Exists(stage)) Directory.Delete(stage, true);
@@ -82,7 +82,7 @@ public sealed class ApplicationInstaller
         catch { Directory.Move(failed, current); throw; }
     }
 
-    private static void Recover(string current, string stage, string previous)
+    private static void Recover(string current, string previous)
     {
         if (!Directory.Exists(current) && Directory.Exists(previous)) Directory.Move(previous, current);
     }

@@ -116,7 +116,7 @@ internal sealed class CloudAdapter
             {
                 // The speech endpoint returns raw bytes rather than JSON, so a synthetic completed
                 // receipt is paired with them.
-                var reserved = new System.Text.Json.Nodes.JsonObject
+                var receipt = new System.Text.Json.Nodes.JsonObject
                 {
                     ["status"] = "completed"
                 };
@@ -129,7 +129,7 @@ internal sealed class CloudAdapter
                         ["voice"] = request.Parameters["voice"].DeepClone(),
                         ["response_format"] = "wav"
                     }), token, 96 * 1024 * 1024);
-                return new CloudResponse(reserved, audio, ".wav");
+                return new CloudResponse(receipt, audio, ".wav");
             }
             if (operation == "image.generate")
                 return new CloudResponse(await Http.JsonAsync(

@@ -225,8 +225,6 @@ public sealed class CloudGenerationService(StudioStore store, AiSettingsStore se
     {
         var request = JsonSerializer.Deserialize<GenerationRequest>(store.GetTaskInput(taskId))
             ?? throw new StudioException("RECOVERY_INVALID", "雲端快照無效。");
-        // A queued task was never submitted; it goes back through consent checks
-        // instead of the collection path below.
         var task = store.GetTask(taskId);
         // A queued task was never sent, so it re-enters GenerateAsync and must pass the stored
         // consent checks again.
@@ -290,8 +288,7 @@ public sealed class CloudGenerationService(StudioStore store, AiSettingsStore se
                 progress?.Report(new EngineProgress(attempt.TaskId, "running", null,
                     "雲端影片生成中；取消等待不代表供應商已停止計費。"));
                 await Task.Delay(TimeSpan.FromSeconds(5), token);
-                var next = await adapter.QueryVideoAsync(provider, id, token);
-                response = new CloudResponse(next, null, null);
+                response = new CloudResponse(await adapter.QueryVideoAsync(provider, id, token), null, null);
                 SaveResponse(directory, response);
             }
             if (response.Receipt["error"] is not null || response.Receipt["status"]?.ToString() == "failed")

@@ -76,7 +76,7 @@ public static class CloudProfiles
         if (operation == "script.plan")
         {
             // Script planning accepts up to six optional reference images.
-            for (var i = 1; i <= 6; i++) inputs[ReferenceRole(i)] = "image";
+            for (var i = 1; i <= PlanMaterials.Max; i++) inputs[ReferenceRole(i)] = "image";
         }
         if (operation == "video.i2v")
         {
@@ -115,8 +115,8 @@ public static class CloudProfiles
         }
         if (operation == "script.plan")
         {
-            if (request.Inputs.Count > 6)
-                throw new StudioException("INPUT_INVALID", $"自動準備最多帶入 {6} 張參考圖。");
+            if (request.Inputs.Count > PlanMaterials.Max)
+                throw new StudioException("INPUT_INVALID", $"自動準備最多帶入 {PlanMaterials.Max} 張參考圖。");
             // These fields join the form only when the request sends them, so they stay optional
             // yet still pass the exact-match check.
             if (request.Parameters.ContainsKey("prepare"))
@@ -124,7 +124,7 @@ public static class CloudProfiles
             if (request.Parameters.ContainsKey("creative_context"))
                 form.Parameters["creative_context"] = new JsonObject { ["type"] = "string", ["max_length"] = 100000 };
             if (request.Parameters.ContainsKey("target_duration_ms"))
-                form.Parameters["target_duration_ms"] = new JsonObject { ["type"] = "integer", ["minimum"] = 500, ["maximum"] = 1800000 };
+                form.Parameters["target_duration_ms"] = new JsonObject { ["type"] = "integer", ["minimum"] = FilmPackaging.MinContentDurationMs, ["maximum"] = CreativePreparation.MaxTargetDurationMs };
             // The legend becomes required once any reference image is attached, and is also
             // allowed without images.
             if (request.Inputs.Count > 0 || request.Parameters.ContainsKey("reference_legend"))

@@ -383,7 +383,7 @@ public sealed class GenerationService
                     workingDirectory = Path.GetDirectoryName(profile.File("entrypoint"))!;
                     var inputRoot = Path.Combine(stage, "inputs");
                     Directory.CreateDirectory(inputRoot);
-                    Dictionary<string, string> rootedInputs = [];
+                    Dictionary<string, string> stagedNames = [];
                     foreach (var input in inputPaths)
                     {
                         // Each input is copied under a random name into a per-attempt input
@@ -391,9 +391,9 @@ public sealed class GenerationService
                         // even if they share a file name.
                         var leaf = Guid.NewGuid().ToString("N") + Path.GetExtension(input.Value);
                         File.Copy(input.Value, Path.Combine(inputRoot, leaf), false);
-                        rootedInputs[input.Key] = leaf;
+                        stagedNames[input.Key] = leaf;
                     }
-                    inputPaths = rootedInputs;
+                    inputPaths = stagedNames;
                     arguments = [profile.File("entrypoint"), "--listen", "127.0.0.1", "--port", port.ToString(),
                         "--disable-auto-launch", "--input-directory", inputRoot,
                         "--output-directory", Path.Combine(stage, "comfy-output"), "--temp-directory", Path.Combine(stage, "comfy-temp"),

@@ -61,8 +61,8 @@ public static class ShotComposition
                 throw new StudioException("REFERENCE_NOT_APPROVED", $"「{set.Name}」的參考圖尚未核可，不會用未核可的圖生成。");
             store.VerifyAsset(asset);
             // At most nine reference images are allowed; the tenth throws before it is added.
-            if (result.Count == 9) throw new StudioException("COMPOSE_REFERENCE_LIMIT",
-                $"這一鏡綁定的參考圖超過 {9} 張。請減少角色，或把鏡頭拆成兩鏡。");
+            if (result.Count == MiriLix.Core.Cloud.CloudProfiles.MaxComposeReferences) throw new StudioException("COMPOSE_REFERENCE_LIMIT",
+                $"這一鏡綁定的參考圖超過 {MiriLix.Core.Cloud.CloudProfiles.MaxComposeReferences} 張。請減少角色，或把鏡頭拆成兩鏡。");
             // Roles are numbered from 1 in binding order, scene first and then characters,
             // matching the prompt's naming.
             var role = MiriLix.Core.Cloud.CloudProfiles.ReferenceRole(result.Count + 1);

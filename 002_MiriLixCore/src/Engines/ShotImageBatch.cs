@@ -30,10 +30,10 @@ public static class ShotImageBatch
         foreach (var shot in shots)
         {
             token.ThrowIfCancellationRequested();
-            var boundAssets = ShotComposition.Bound(store, shot);
+            var boundReferences = ShotComposition.Bound(store, shot);
             // A missing profile throws out of the whole build rather than being recorded per shot,
             // since no later shot could be served either.
-            var profile = ShotComposition.SelectProfile(capabilities, boundAssets.Count > 0)
+            var profile = ShotComposition.SelectProfile(capabilities, boundReferences.Count > 0)
                 ?? throw new StudioException("ENGINE_UNAVAILABLE", "尚無可用的生圖方案。請先在環境與 AI 設定選擇雲端服務並保存 API key，或安裝本機生圖引擎。");
 
             try
