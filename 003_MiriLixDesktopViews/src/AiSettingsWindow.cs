@@ -68,6 +68,6 @@ internal sealed class AiSettingsWindow : Window
         var saveButton = new Button { Content = "儲存執行方式與模型" }; panel.Children.Add(saveButton);
         // Arguments follow the modelFields order: four OpenAI models, then four Gemini models,
         // each trimmed.
-        saveButton.Click += (_, _) => { try { var values2 = modelFields.Select(x => x.Text.Trim()).ToArray(); host.AiSettings.Save(new(values[mode.SelectedIndex], values2[0], values2[1], values2[2], values2[3], values2[4], values2[5], values2[6], values2[7])); DialogResult = true; } catch (Exception ex) { MessageBox.Show(this, ex.Message); } };
+        saveButton.Click += (_, _) => { try { var models = modelFields.Select(x => x.Text.Trim()).ToArray(); host.AiSettings.Save(new(values[mode.SelectedIndex], models[0], models[1], models[2], models[3], models[4], models[5], models[6], models[7])); DialogResult = true; } catch (Exception ex) { MessageBox.Show(this, ex.Message); } };
     }
 }

@@ -82,7 +82,7 @@ public partial class CreateFilmView : UserControl
         // fall back to the default Button style, so a typed value matching no preset highlights
         // none.
         foreach (var button in PresetPanel.Children.OfType<Button>())
-            button.Style = (Style)FindResource(button.Tag is int seconds && seconds == model.TargetSeconds ? (object)"Primary" : typeof(Button));
+            button.Style = (Style)FindResource(button.Tag is int seconds && seconds == model.TargetSeconds ? "Primary" : typeof(Button));
     }
 
     void SecondsChanged(object sender, TextChangedEventArgs e)
@@ -134,11 +134,11 @@ public partial class CreateFilmView : UserControl
                 // The limit is checked before each file, so with five rows already present one
                 // more is imported and the next throws; files imported earlier in the same batch
                 // stay in the list.
-                if (model.Materials.Count >= 6)
+                if (model.Materials.Count >= PlanMaterials.Max)
                 {
                     // The list is full, so the drop hint is hidden before the rest is refused.
                     DropHint.Visibility = Visibility.Collapsed;
-                    throw new StudioException("INPUT_INVALID", $"一次自動準備最多帶入 {6} 張參考圖。其餘圖片可在角色定妝步驟指定。");
+                    throw new StudioException("INPUT_INVALID", $"一次自動準備最多帶入 {PlanMaterials.Max} 張參考圖。其餘圖片可在角色定妝步驟指定。");
                 }
                 // Paths that no longer exist are skipped silently instead of failing the whole
                 // batch.
@@ -221,12 +221,11 @@ public partial class CreateFilmView : UserControl
         if (runId != null) host.OpenRun(runId, true);
     }
 
-    async void ResumeRun(object sender, RoutedEventArgs e)
+    void ResumeRun(object sender, RoutedEventArgs e)
     {
         if (ResumeCard.Tag is string runId)
         {
             host.OpenRun(runId, false);
-            await Task.CompletedTask;
         }
     }
 

@@ -5,7 +5,7 @@ using MiriLix.Core.Diagnostics;
 namespace MiriLix.Desktop.Views;
 
 /// <summary>
-/// Modal error surface (#150, the catalog's UI half).
+/// Modal error surface (the catalog's UI half).
 ///
 /// <para>The failure's cause and next step are the headline, so the helper
 /// answers "what happened and what do I do" before anyone has to read what the

@@ -197,8 +197,8 @@ internal sealed class GenerationWindow : Window {
                 if (shot is not null) {
                     // Only a selection made for the shot's current revision is preselected. A pick
                     // from an older revision is ignored.
-                    var selectedAsset = host.Store.ListSelections(shot.Id).FirstOrDefault(s => s.Stage == pair.Value && s.RevisionId == shot.RevisionId);
-                    box.SelectedItem = box.Items.Cast<Asset>().FirstOrDefault(a => a.Id == selectedAsset?.AssetId);
+                    var selection = host.Store.ListSelections(shot.Id).FirstOrDefault(s => s.Stage == pair.Value && s.RevisionId == shot.RevisionId);
+                    box.SelectedItem = box.Items.Cast<Asset>().FirstOrDefault(a => a.Id == selection?.AssetId);
                 }
             }
             status.Text = preparation
@@ -224,8 +224,8 @@ internal sealed class GenerationWindow : Window {
         fields.Children.Add(box);
         fields.Children.Add(custom);
         const int low = 5, high = 1800;
-        // {0.15:P0} renders as "15%", for example ±4.5 s on a 30 s target.
-        fields.Children.Add(new TextBlock { Text = $"鏡數依此長度決定；總長須落在目標的 ±{0.15:P0}，超出範圍會請你重新準備而不套用任何資料。可填 {low} 到 {high} 秒。", TextWrapping = TextWrapping.Wrap });
+        // DurationTolerance:P0 renders as "15%", for example ±4.5 s on a 30 s target.
+        fields.Children.Add(new TextBlock { Text = $"鏡數依此長度決定；總長須落在目標的 ±{CreativePreparation.DurationTolerance:P0}，超出範圍會請你重新準備而不套用任何資料。可填 {low} 到 {high} 秒。", TextWrapping = TextWrapping.Wrap });
         targetDuration = () => {
             // Any index outside the presets, including no selection, falls through to the custom
             // text.

@@ -49,7 +49,7 @@ internal sealed class MaskWindow : Window
         var tools = new WrapPanel();
         DockPanel.SetDock(tools, Dock.Top);
         root.Children.Add(tools);
-        void AddBrush(string text, Action action)
+        void AddTool(string text, Action action)
         {
             var button = new Button { Content = text };
             button.Click += (_, _) => action();
@@ -72,18 +72,18 @@ internal sealed class MaskWindow : Window
                 FitToCurve = true,
             },
         };
-        AddBrush("畫筆", () => canvas.EditingMode = InkCanvasEditingMode.Ink);
-        AddBrush("橡皮擦", () => canvas.EditingMode = InkCanvasEditingMode.EraseByPoint);
+        AddTool("畫筆", () => canvas.EditingMode = InkCanvasEditingMode.Ink);
+        AddTool("橡皮擦", () => canvas.EditingMode = InkCanvasEditingMode.EraseByPoint);
         // Only the newest stroke is removed; with an empty stroke collection the button does
         // nothing.
-        AddBrush("復原上一筆", () =>
+        AddTool("復原上一筆", () =>
         {
             if (canvas.Strokes.Count > 0)
             {
                 canvas.Strokes.RemoveAt(canvas.Strokes.Count - 1);
             }
         });
-        AddBrush("清除", () => canvas.Strokes.Clear());
+        AddTool("清除", () => canvas.Strokes.Clear());
         var size = new Slider { Minimum = 2, Maximum = 200, Value = 32, Width = 150, Margin = new Thickness(12) };
         size.ValueChanged += (_, _) =>
         {
@@ -93,7 +93,7 @@ internal sealed class MaskWindow : Window
             canvas.DefaultDrawingAttributes.Height = size.Value;
         };
         tools.Children.Add(size);
-        AddBrush("保存獨立 PNG 遮罩", () =>
+        AddTool("保存獨立 PNG 遮罩", () =>
         {
             // An empty mask is refused, so a confirmed dialog always has at least one stroke to
             // save.

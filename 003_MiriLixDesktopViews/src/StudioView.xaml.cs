@@ -319,7 +319,7 @@ public partial class StudioView : UserControl {
             // The selected image may not be among this shot's candidates, so the project-wide
             // asset list is searched as a fallback.
             var displayedCandidate = candidates.FirstOrDefault(a => a.Id == selectedId) ?? (selectedId is null ? null : host.Store.ListAssets(Project!.Id).FirstOrDefault(a => a.Id == selectedId));
-            var image = candidates.Select(a => new OverviewCandidate(s.Id, a.Id, LoadThumb(a.Path, 56), a.Id == selectedId, a.Id == selectedId ? accent : System.Windows.Media.Brushes.Transparent)).ToArray();
+            var imageCandidates = candidates.Select(a => new OverviewCandidate(s.Id, a.Id, LoadThumb(a.Path, 56), a.Id == selectedId, a.Id == selectedId ? accent : System.Windows.Media.Brushes.Transparent)).ToArray();
             var state = string.Join("\u3000", new[] {
                 selectedByStage.ContainsKey("image") ? $"圖片 {candidates.Count} 份候選" : "待圖片",
                 selectedByStage.ContainsKey("video") ? "已選影片" : "待影片",
@@ -329,17 +329,16 @@ public partial class StudioView : UserControl {
             if (referenceNames.Count > 0) state += "\u3000" + string.Join("／", referenceNames);
             var selectedImage = displayedCandidate is null ? null : LoadThumb(displayedCandidate.Path, 240);
             var dialogue = string.IsNullOrWhiteSpace(s.Dialogue) ? "（無台詞）" : "台詞／字幕：" + s.Dialogue;
-            var card = new OverviewCard(
+            return new OverviewCard(
                 s.Id,
                 $"鏡 {s.Number} · {s.DurationMs / 1000.0:N1} 秒",
                 s.Visual,
                 dialogue,
                 state,
                 selectedImage,
-                image,
+                imageCandidates,
                 selectedImage is null ? Visibility.Collapsed : Visibility.Visible,
                 selectedImage is null ? Visibility.Visible : Visibility.Collapsed);
-            return card;
         }).ToArray();
         OverviewCards.ItemsSource = cards;
         // A remembered overview shot that no longer exists is cleared, and the first shot is used
@@ -445,8 +444,8 @@ public partial class StudioView : UserControl {
                 // lists every ready item, and declining cancels the whole batch.
                 if (CloudProfiles.IsCloud(ready[0].Request.ProfileId)) {
                     var prepared = host.Generation!.PrepareCloud(ready[0].Request);
-                    var (provider, model) = CloudProfiles.Parse(prepared.ProfileId);
-                    if (!CloudConsentDialog.Ask(progress, new CloudBatch(provider, model, prepared.ProfileFingerprint ?? "", "shot_images", ready.Select(item => item.ConsentItem).ToArray())))
+                    var (provider, operation) = CloudProfiles.Parse(prepared.ProfileId);
+                    if (!CloudConsentDialog.Ask(progress, new CloudBatch(provider, operation, prepared.ProfileFingerprint ?? "", "shot_images", ready.Select(item => item.ConsentItem).ToArray())))
                         throw new OperationCanceledException();
                 }
                 var outcome = await ShotImageBatch.RunAsync(host.Store, host.Generation!, requests,

@@ -133,9 +133,9 @@ public partial class MainWindow : Window
             IsBusy = false;
             var guidance = ErrorCatalog.Describe(exception);
             Notice(guidance.Title + "：" + guidance.NextStep);
-            var retry = ErrorDialog.ShowFor(this, exception, stage, allowRetry);
-            if (retry.GoTo is { } destination) Navigate(destination);
-            else if (retry.RetryRequested) await RunAsync(action, success, stage, allowRetry);
+            var dialog = ErrorDialog.ShowFor(this, exception, stage, allowRetry);
+            if (dialog.GoTo is { } destination) Navigate(destination);
+            else if (dialog.RetryRequested) await RunAsync(action, success, stage, allowRetry);
         }
         finally { IsBusy = false; }
     }
