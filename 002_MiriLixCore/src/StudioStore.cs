@@ -102,7 +102,7 @@ public sealed partial class StudioStore{
  /// The resolved path must lie strictly under DataDirectory plus a separator, so "../" in a stored
  /// path cannot escape it. The comparison ignores case.
  /// </summary>
- string ManagedAssetPath(string relative){var root=Path.GetFullPath(Path.Combine(DataDirectory,relative));if(!root.StartsWith(DataDirectory+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new StudioException("PATH_INVALID","素材路徑超出資料目錄。");return root;}
+ string ManagedAssetPath(string relative){var fullPath=Path.GetFullPath(Path.Combine(DataDirectory,relative));if(!fullPath.StartsWith(DataDirectory+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new StudioException("PATH_INVALID","素材路徑超出資料目錄。");return fullPath;}
  /// <summary>
  /// Checks existence and length before hashing, so a missing or resized file fails without reading
  /// the whole file.
